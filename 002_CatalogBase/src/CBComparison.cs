@@ -1,0 +1,113 @@
+using System;
+
+using System.Security;
+using System.Security.Permissions;
+using System.ComponentModel;
+
+namespace CatalogBase
+{
+    // Holds the comparison state of one item. Every flag starts false and nothing here ties the
+    // flags together, so callers must keep them consistent.
+    [DefaultProperty("Path")]
+    [StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "0024000004800000940000000602000000240000525341310004000001000100fb273db4888176c743710291910d04d6e649c2e8829a9552248146824f98b847f5744795c21feaf464795ff773cbac74654914903920fb128abdec7aa0afb36a2ec4317886a4de8dfaba9cd1755ce54ae7331c11a1a26aa34abefe013ec12004eb8a54dedc7cfcddedcf76e4e87c503def2eceea9d611ace85a2936fc947b0aa", Name = "CatalogCompare", Version = "1.5.2.0")]
+    [StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "002400000480000094000000060200000024000052534131000400000100010099cffdae1b199e9957cb4659db4c04afbe744bd2884f366e6830ff3e6201e9438ca141a235b3ac41b6e371070fa0013376b5b2e92924238a81c7c707934a860fa9444957400de37d631c35e2f01a5e3cc5bf03432f8a3ca835250c7e11a1c93e94c38098586a8c988821806cbbec0cc6ed586c71f18bf868ffb3ffdb8badf4b2", Name = "CatCompare", Version = "0.5.2.1")]
+    [StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "002400000480000094000000060200000024000052534131000400000100010003645d1e6e7abd53849542cb615eecce9fc0f6b66e77b043d3633c955a18528f5ba75004edeb8988087c519630e7e07938883a4fb402ae8fcb014825dcb6cac8b6300bebf7184d9c30408a29247647f7318b9e6955bb958a0b805ab14f7bdebeb2ff274ead967a84406eec7f288c88aad522c441b5288b842cecb356a92252c3", Name = "CatalogBrowser", Version = "0.5.1.0")]
+    [StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "00240000048000009400000006020000002400005253413100040000010001009378fb9d04fabb4626980947274215258ace7b24b022f74a842afa2488aaf2eb6e2ef170f4bf1665bcf0ad16b0c27eca334fdf5e09290733fb710e9473acfd0e933d0b8695637db5c9116b625e3c1f7c10d1be7f0937a95fe9337fd3e150c781e87456b6b2e6c4eadab037aa5fc261876726ccf23af445dec3fba53aed767fda", Name = "CatBrowser", Version = "0.1.1.0")]
+    public class CBComparison
+    {
+        #region Members
+        private bool _compared;
+        private bool _matched;
+        private string _path;
+        private int _typeid;
+        private bool _containerMatched;
+        private bool _containsMismatch;
+        private bool _ignored;
+        private MismatchType _mismatch_type;
+
+        #endregion
+        // The explicit values 0 to 2 keep stored or compared numbers stable. Reordering or
+        // inserting members would change what existing values mean.
+        public enum MismatchType
+        {
+            Value = 0,
+            ValueState = 1,
+            ValueType = 2
+        }
+
+        #region Constructor
+        // With the default constructor, the mismatch type is Value (0) even when nothing has been
+        // compared.
+        public CBComparison() { }
+        public CBComparison(string path)
+        {
+            _path = path;
+        }
+        public CBComparison(bool compared)
+        {
+            _compared = compared;
+        }
+        // Matched is meaningful only when Compared is true. A fresh instance reports Matched false
+        // without any comparison having happened.
+        public CBComparison(bool compared, bool matched)
+        {
+            _compared = compared;
+            _matched = matched;
+        }
+        public CBComparison(string path, bool compared, bool matched)
+        {
+            _path = path;
+            _compared = compared;
+            _matched = matched;
+        }
+        #endregion
+        #region Public Properties
+        public bool Compared
+        {
+            get { return _compared; }
+            set { _compared = value; }
+        }
+        public bool Matched
+        {
+            get { return _matched; }
+            set { _matched = value; }
+        }
+        public bool ContainerMatched
+        {
+            get { return _containerMatched; }
+            set { _containerMatched = value; }
+        }
+        public bool ContainsMismatch
+        {
+            get { return _containsMismatch; }
+            set { _containsMismatch = value; }
+        }
+        public string Path
+        {
+            get { return _path; }
+            set { _path = value; }
+        }
+        public int TypeId
+        {
+            get { return _typeid; }
+            set { _typeid = value; }
+        }
+        public bool Ignored
+        {
+            get { return _ignored; }
+            set { _ignored = value; }
+        }
+        public MismatchType Mismatch_Type
+        {
+            get { return _mismatch_type; }
+            set { _mismatch_type = value; }
+        }
+        #endregion
+        // This returns only "True" or "False", so an item never compared and a real mismatch
+        // display the same.
+        public override string ToString()
+        {
+            return Matched.ToString();
+        }
+    }
+}

@@ -1,0 +1,147 @@
+using ALog;
+using System;
+using System.Security.Policy;
+using System.Security.Permissions;
+
+namespace CatalogBase
+{
+    // The same strong-name demands as on CBOptions restrict which assemblies may call this class.
+    [StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "0024000004800000940000000602000000240000525341310004000001000100fb273db4888176c743710291910d04d6e649c2e8829a9552248146824f98b847f5744795c21feaf464795ff773cbac74654914903920fb128abdec7aa0afb36a2ec4317886a4de8dfaba9cd1755ce54ae7331c11a1a26aa34abefe013ec12004eb8a54dedc7cfcddedcf76e4e87c503def2eceea9d611ace85a2936fc947b0aa", Name = "CatalogCompare", Version = "1.5.2.0")]
+    [StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "002400000480000094000000060200000024000052534131000400000100010099cffdae1b199e9957cb4659db4c04afbe744bd2884f366e6830ff3e6201e9438ca141a235b3ac41b6e371070fa0013376b5b2e92924238a81c7c707934a860fa9444957400de37d631c35e2f01a5e3cc5bf03432f8a3ca835250c7e11a1c93e94c38098586a8c988821806cbbec0cc6ed586c71f18bf868ffb3ffdb8badf4b2", Name = "CatCompare", Version = "0.5.2.1")]
+    [StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "002400000480000094000000060200000024000052534131000400000100010003645d1e6e7abd53849542cb615eecce9fc0f6b66e77b043d3633c955a18528f5ba75004edeb8988087c519630e7e07938883a4fb402ae8fcb014825dcb6cac8b6300bebf7184d9c30408a29247647f7318b9e6955bb958a0b805ab14f7bdebeb2ff274ead967a84406eec7f288c88aad522c441b5288b842cecb356a92252c3", Name = "CatalogBrowser", Version = "0.5.1.0")]
+    [StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "00240000048000009400000006020000002400005253413100040000010001009378fb9d04fabb4626980947274215258ace7b24b022f74a842afa2488aaf2eb6e2ef170f4bf1665bcf0ad16b0c27eca334fdf5e09290733fb710e9473acfd0e933d0b8695637db5c9116b625e3c1f7c10d1be7f0937a95fe9337fd3e150c781e87456b6b2e6c4eadab037aa5fc261876726ccf23af445dec3fba53aed767fda", Name = "CatBrowser", Version = "0.1.1.0")]
+    public class CBEnvironmentProperty
+    {
+        private string _name;
+        private string _path;
+        private CBEnvironment _environment;
+        private CBComparison _cbcomparison;
+        private CBObject _cbobject;
+        private string _logFileFolder;
+        private string _logFileName;
+        private KLog klog;
+        private KLogMessage klm;
+        private string sourceClass;
+        private string method;
+        private string msg;
+        private KLogMessage.EventType eventtype;
+        private KLogMessage.LevelType level;
+        private CBOptions _opt;
+        public string Value { get; set; }
+        public int EnvironmentId { get; set; }
+
+        // opt must not be null, because its LogDepth is read in the constructor. klog must not be
+        // null whenever LogDepth is FULL or higher, because it is written to without a check.
+        public CBEnvironmentProperty(CBOptions opt, CBEnvironment environment, string name, string value, string path, string logFileFolder, string logFileName, KLog klog)
+        {
+            this._logFileFolder = logFileFolder;
+            this._logFileName = logFileName; this._opt = opt;
+            this._environment = environment;
+            if (this.klog == null) { this.klog = klog; }
+
+            sourceClass = "CBEnvironmentProperty";
+            method = "Constructor";
+            msg = "Initializing CBEnvironmentProperty: " + name;
+            eventtype = KLogMessage.EventType.ComponentInitialization;
+            level = KLogMessage.LevelType.INFO;
+            if (this._opt.LogDepth >= KLogMessage.LogDepth.FULL)
+            {
+                // The message itself is created with LogDepth.No; the depth check happens here
+                // instead of inside KLog.
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.No);
+                this.klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+            }
+            this._cbcomparison = new CBComparison();
+            // CBObject receives this instance before Name, Value and Path are assigned below, so
+            // it sees them as null during its own construction.
+            this._cbobject = new CBObject(this);
+
+
+
+            this._name = name;
+            this.Value = value;
+            this._path = path;
+
+            msg = "Initialized CBEnvironmentProperty: " + this._name;
+            if (this._opt.LogDepth >= KLogMessage.LogDepth.FULL)
+            {
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.No);
+                this.klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+            }
+        }
+
+
+
+        ///<summary>Returns a string representation for this object.</summary>    
+        public override string ToString()
+        {
+            return this.Name;
+        }
+
+
+
+
+        public string Name
+        {
+            get
+            {
+                return this._name;
+            }
+            set
+            {
+                this._name = value;
+            }
+        }
+
+
+
+
+        public string Path
+        {
+            get
+            {
+                return this._path;
+            }
+            set
+            {
+                this._path = value;
+            }
+        }
+
+        public CBEnvironment Environment
+        {
+            get
+            {
+                return this._environment;
+            }
+            set
+            {
+                this._environment = value;
+            }
+        }
+
+        public CBComparison Comparison
+        {
+            get
+            {
+                return this._cbcomparison;
+            }
+            set
+            {
+                this._cbcomparison = value;
+            }
+        }
+
+        public CBObject CatalogBaseObject
+        {
+            get
+            {
+                return this._cbobject;
+            }
+            set
+            {
+                this._cbobject = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,132 @@
+using System;
+using System.Security.Permissions;
+
+namespace CatalogBase
+{
+    /// <summary>
+    /// Catalog Base Package Version
+	/// Represents a base class for a Catalog Package Version.
+/// </summary>
+[StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "0024000004800000940000000602000000240000525341310004000001000100fb273db4888176c743710291910d04d6e649c2e8829a9552248146824f98b847f5744795c21feaf464795ff773cbac74654914903920fb128abdec7aa0afb36a2ec4317886a4de8dfaba9cd1755ce54ae7331c11a1a26aa34abefe013ec12004eb8a54dedc7cfcddedcf76e4e87c503def2eceea9d611ace85a2936fc947b0aa", Name = "CatalogCompare", Version = "1.5.2.0")]
+[StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "002400000480000094000000060200000024000052534131000400000100010099cffdae1b199e9957cb4659db4c04afbe744bd2884f366e6830ff3e6201e9438ca141a235b3ac41b6e371070fa0013376b5b2e92924238a81c7c707934a860fa9444957400de37d631c35e2f01a5e3cc5bf03432f8a3ca835250c7e11a1c93e94c38098586a8c988821806cbbec0cc6ed586c71f18bf868ffb3ffdb8badf4b2", Name = "CatCompare", Version = "0.5.2.1")]
+[StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "002400000480000094000000060200000024000052534131000400000100010003645d1e6e7abd53849542cb615eecce9fc0f6b66e77b043d3633c955a18528f5ba75004edeb8988087c519630e7e07938883a4fb402ae8fcb014825dcb6cac8b6300bebf7184d9c30408a29247647f7318b9e6955bb958a0b805ab14f7bdebeb2ff274ead967a84406eec7f288c88aad522c441b5288b842cecb356a92252c3", Name = "CatalogBrowser", Version = "0.5.1.0")]
+[StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "00240000048000009400000006020000002400005253413100040000010001009378fb9d04fabb4626980947274215258ace7b24b022f74a842afa2488aaf2eb6e2ef170f4bf1665bcf0ad16b0c27eca334fdf5e09290733fb710e9473acfd0e933d0b8695637db5c9116b625e3c1f7c10d1be7f0937a95fe9337fd3e150c781e87456b6b2e6c4eadab037aa5fc261876726ccf23af445dec3fba53aed767fda", Name = "CatBrowser", Version = "0.1.1.0")]
+public class CBPackageVersion
+{
+	// Version parts accept any int, including negative values. Nothing here checks range or order.
+	private int _versionMajor;
+	private int _versionMinor;
+	private int _versionBuild;
+	private string _versionComments;
+	// Kept as a plain string and never parsed, so a malformed GUID is stored as it is.
+	private string _versionGuid;
+
+	private CBComparison _cbcomparison;
+	// The GUID and the comments each have their own comparison, separate from the main one. A
+	// match on the version numbers does not imply a match on either of these.
+	private CBComparison _cbcomparisonVersionGuid;
+	private CBComparison _cbcomparisonVersionComments;
+
+    /// <summary>
+    /// Constructor
+    /// </summary>
+    public CBPackageVersion()
+    {
+        // The numbers stay 0 and the comments and GUID stay null. Only the three comparisons are
+        // created.
+        _cbcomparison = new CBComparison();
+        _cbcomparisonVersionGuid = new CBComparison();
+        _cbcomparisonVersionComments = new CBComparison();
+    }
+
+	/// <summary>
+	/// Constructor
+	/// </summary>
+	public CBPackageVersion(int versionMajor, int versionMinor, int versionBuild, string versionComments, string versionGuid)
+	{
+		_versionMajor = versionMajor;
+		_versionMinor = versionMinor;
+		_versionBuild = versionBuild;
+		_versionComments = versionComments;
+		_versionGuid = versionGuid;
+		// Both constructors create all three comparisons, so none of these getters returns null
+		// unless null is assigned later.
+		_cbcomparison = new CBComparison();
+		_cbcomparisonVersionGuid = new CBComparison();
+		_cbcomparisonVersionComments = new CBComparison();
+	}
+
+	/// <summary>
+	/// VersionMajor
+	/// </summary>
+	public int VersionMajor
+	{
+		get { return _versionMajor; }
+		set { _versionMajor = value; }
+	}
+
+	/// <summary>
+	/// VersionMinor
+	/// </summary>
+	public int VersionMinor
+	{
+		get { return _versionMinor; }
+		set { _versionMinor = value; }
+	}
+
+	/// <summary>
+	/// VersionBuild
+	/// </summary>
+	public int VersionBuild
+	{
+		get { return _versionBuild; }
+		set { _versionBuild = value; }
+	}
+
+	/// <summary>
+	/// VersionComments
+	/// </summary>
+	public string VersionComments
+	{
+		get { return _versionComments; }
+		set { _versionComments = value; }
+	}
+
+	/// <summary>
+	/// VersionGUID
+	/// </summary>
+	public string VersionGUID
+	{
+		get { return _versionGuid; }
+		set { _versionGuid = value; }
+	}
+
+    /// <summary>
+	/// Comparison
+	/// </summary>
+	public CBComparison Comparison
+    {
+        get { return _cbcomparison; }
+        set { _cbcomparison = value; }
+    }
+
+	/// <summary>
+	/// Comparison of the version GUID
+	/// </summary>
+	public CBComparison VersionGUIDComparison
+	{
+		get { return _cbcomparisonVersionGuid; }
+		set { _cbcomparisonVersionGuid = value; }
+	}
+
+	/// <summary>
+	/// Comparison of the version comments
+	/// </summary>
+	public CBComparison VersionCommentsComparison
+	{
+		get { return _cbcomparisonVersionComments; }
+		set { _cbcomparisonVersionComments = value; }
+	}
+
+}
+}
