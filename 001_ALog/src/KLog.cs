@@ -26,6 +26,15 @@ namespace ALog
     public class KLog
     {
         /// <summary>
+        /// Depth names some callers compare against, with the values of KLogMessage.LogDepth
+        /// </summary>
+        public static class LogDepthType
+        {
+            public const KLogMessage.LogDepth Minimal = KLogMessage.LogDepth.Minimal;
+            public const KLogMessage.LogDepth Normal = KLogMessage.LogDepth.Normal;
+        }
+
+        /// <summary>
         /// optional name of the stored procedure to use for Cloud logging. Used to manage a namespace
         /// </summary>
         public static string CloudStoredProcedure { get; set; }

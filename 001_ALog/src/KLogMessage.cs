@@ -85,7 +85,22 @@ namespace ALog
             ModifyCatalog,
             DeployOp,
             FindObject,
-            CatalogSupport
+            CatalogSupport,
+
+            // The names the calling files use for these categories
+            START = AppStart, Start = AppStart, Begin = AppStart, StartStop = AppStart, ComponentInitialization = AppStart,
+            Database = Query, DatabaseInteraction = Query, Schema = Query,
+            Compare = CompareCatalogs,
+            Visual = LoadGUI, ActionTree = LoadGUI,
+            GENERATE = GenerateScript, CCFOLDER = GenerateScript, CCSCRIPT = GenerateScript, CCPROJECT = GenerateScript, REFERENCE = GenerateScript, FileProcessing = GenerateScript,
+            CONFIG = AppConfig, ApplicationSettingsSave = AppConfig,
+            Enter = Utility, Entrance = Utility, FunctionStart = Utility, FunctionDetail = Utility, Leave = Utility, Complete = Utility, Milestone = Utility,
+            Other = Utility, None = Utility, Details = Utility, Information = Utility, INFORMATION = Utility, Informational = Utility, DILM_Informational = Utility,
+            Debug = Utility, Debugging = Utility, Trace = Utility, Diagnostic = Utility, Input = Utility, Output = Utility, Console = Utility, ALG_CONSOLE_MSG = Utility,
+            Runtime = Utility, PROGRAM_FLOW = Utility, THREADRUN = Utility, FCSFCE = Utility, Telemetry = Utility, TelemetryCrash = Utility, Infrastructure = Utility,
+            LogAlways = Utility, SysEvent = Utility, Error = Utility, Exception = Utility, ExceptionRaised = Utility, CBEXCEPTION = Utility, ALG_ERROR = Utility, FailureAudit = Utility,
+            RENAMEFOLDER = ModifyCatalog, Update = ModifyCatalog,
+            Deployment = DeployOp, Deploy = DeployOp, ActionDeploy = DeployOp, Publish = DeployOp
         }
 
         /// <summary>
@@ -97,7 +112,15 @@ namespace ALog
             Warning,
             Error,
             Critical,
-            Metrics
+            Metrics,
+
+            // The names the calling files use for these levels
+            INFO = Information, Info = Information, INFORMATION = Information, LOG_INFO = Information, Normal = Information, Message = Information,
+            Detail = Information, Debug = Information, DEBUG = Information, Trace = Information, LOGMESSAGE = Information, LOGALWAYS = Information,
+            LOG_WARN = Warning,
+            ERROR = Error, LOG_ERROR = Error, Exception = Error, Severe = Error,
+            CRITICAL = Critical,
+            Telemetry = Metrics, Audit = Metrics
         }
 
         // Stored on each message but not written by either output format shown.
@@ -106,7 +129,16 @@ namespace ALog
             Light,
             Medium,
             Heavy,
-            Extreme
+            Extreme,
+
+            // The names the calling files use for these depths; a depth kept as text is written by its
+            // four names above (see DILMOptions.DilmLogDepth), which these share their values with.
+            None = Light, No = Light, No_Db = Light, NoValues = Light, Minimal = Light, Minimum = Light, Low = Light, low = Light, Basic = Light, BASIC = Light,
+            SIMPLE = Light, Essential = Light, Important = Light, One = Light, Level1 = Light, LOG_DEPTH_1 = Light, NAME_ONLY = Light, A = Light, Info = Light, LogLight = Light,
+            Normal = Medium, NORMAL = Medium, MEDIUM = Medium, MidLevel = Medium, semi = Medium, Two = Medium, CLASS_NAME_AND_METHOD = Medium, Method = Medium,
+            Object = Medium, Project = Medium, Package = Medium, Execution = Medium, Transaction = Medium, LogMedium = Medium,
+            Verbose = Heavy, DETAILED = Heavy, Debug = Heavy, MethodEntryAndExit = Heavy, LogHeavy = Heavy,
+            ALL = Extreme, FULL = Extreme, Trace = Extreme, Level4 = Extreme, LogExtreme = Extreme
         }
 
 
@@ -123,14 +155,14 @@ namespace ALog
         /// <param name="message"></param>
         /// <param name="level"></param>
         /// <param name="eventType"></param>
-        public KLogMessage(string sourceClass, string method, string message, LevelType level, EventType eventType, LogDepth depth = LogDepth.Light)
+        public KLogMessage(string sourceClass, string method, string message, LevelType level, EventType eventType, LogDepth logDepth = LogDepth.Light)
         {
             this._source = sourceClass;
             this._method = method;
             this._message = message;
             this._level = level;
             this._event = eventType;
-            this._depth = depth;
+            this._depth = logDepth;
         }
 
 
@@ -144,15 +176,15 @@ namespace ALog
         /// <param name="eventType"></param>
         /// <param name="applicationName"></param>
         /// <param name="applicationVersion"></param>
-        /// <param name="depth"></param>
-        public KLogMessage(string sourceClass, string method, string message, LevelType level, EventType eventType, string applicationName, string applicationVersion, LogDepth depth = LogDepth.Light)
+        /// <param name="logDepth"></param>
+        public KLogMessage(string sourceClass, string method, string message, LevelType level, EventType eventType, string applicationName, string applicationVersion, LogDepth logDepth = LogDepth.Light)
         {
             this._source = sourceClass;
             this._method = method;
             this._message = message;
             this._level = level;
             this._event = eventType;
-            this._depth = depth;
+            this._depth = logDepth;
             this.ApplicationVersion = applicationVersion;
             this.ApplicationName = applicationName;
         }

@@ -554,7 +554,7 @@ namespace DILMDeploymentUtility
             }
 
             //Save the Upload Options
-            Properties.Settings.Default.LogDepth = opt.LogDepth.ToString();
+            Properties.Settings.Default.LogDepth = ((DILMOptions.DilmLogDepth)opt.LogDepth).ToString();
             Properties.Settings.Default.LogFileRetentionDays = opt.LogFileRetentionDays;
             Properties.Settings.Default.LogToTheCloud = opt.LogToTheCloud;
             Properties.Settings.Default.StoreQueryResults = opt.StoreQueryResults;
@@ -3972,7 +3972,7 @@ namespace DILMDeploymentUtility
         /// </summary>
         private void updateOptions(frmOptions optionsForm)
         {
-            string value = optionsForm.LogDepth.ToString();
+            string value = ((DILMOptions.DilmLogDepth)optionsForm.LogDepth).ToString();
             // Unrecognised depth names fall back to Light, as in InitOptions.
             switch (value)
             {
