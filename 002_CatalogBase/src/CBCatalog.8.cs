@@ -1,5 +1,4 @@
 using ALog;
-using GARBEBEXLicense;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using System;

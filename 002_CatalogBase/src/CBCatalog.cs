@@ -146,13 +146,6 @@ namespace CatalogBase
 
         private KLog Klog { get; set; }
 
-        public enum CATALOGBASE_APPLICATION
-        {
-            Other,
-            PackageComparison,
-            CatalogBrowser,
-            FrameworkApplicationManager
-        };
         public CBCatalog.CATALOGBASE_APPLICATION CatalogBaseApplication { get; set; }
         // Loads the whole catalog in dependency order. Each Assign step links objects that were
         // loaded earlier, so a Load call has to come before any Assign that reads its list.

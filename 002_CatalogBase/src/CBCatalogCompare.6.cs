@@ -551,7 +551,7 @@ namespace CatalogBase
                                                 packageparametermatched = true;
                                                 packageparametermatched &= parameter.Comparison.Matched;
                                                 parameter.Comparison.ContainerMatched = packageparametermatched;
-                                                CBParameter.EnumParameterValueState paramstate = parameter.ValueState;
+                                                CBParameter.ParameterValueState paramstate = parameter.ValueState;
                                                 // A mismatched package parameter clears
                                                 // ContainerMatched on the package, the project and
                                                 // the folder.

@@ -477,7 +477,7 @@ namespace CatalogBase
                                 }
                                 if (createPkgLiterals)
                                 {
-                                    package.generatePackageParameterLiteralsDiffScript(targetPath);
+                                    package.generatePackageParameterLiteralsDiffScript(targetPath, false);
                                     CBUtil.writeScript(package.Script);
                                     createProjLiterals = false;
                                 }
@@ -542,7 +542,7 @@ namespace CatalogBase
                         }
                         if (createProjLiterals)
                         {
-                            project.generateProjectParameterLiteralsDiffScript(targetPath);
+                            project.generateProjectParameterLiteralsDiffScript(targetPath, false);
                             CBUtil.writeScript(project.Script);
                             createProjLiterals = false;
                         }

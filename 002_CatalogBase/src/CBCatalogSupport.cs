@@ -211,7 +211,7 @@ namespace CatalogBase
                 }
                 else
                 {
-                    int folderId = folder.FolderId;
+                    long folderId = folder.FolderId;
                 }
                 string environmentPath = folder.Path + @"Environments\" + environmentName + @"\";
                 this.Environment = new CBEnvironment(opt, this.klog, folder, environmentName, environmentFolderName, environmentPath);

@@ -6,7 +6,6 @@ using System.Data;
 using ALog;
 using Microsoft.Data.SqlClient;
 using System.Security.Permissions;
-using GARBEBEXSecurity;
 using System.Linq;
 using System.Text;
 

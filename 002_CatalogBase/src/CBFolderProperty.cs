@@ -57,7 +57,7 @@ namespace CatalogBase
             level = KLogMessage.LevelType.Trace;
             // Trace messages are written only when LogDepth is at least 2; at 0 or 1 the
             // constructor logs nothing.
-            if (_opt.LogDepth >= 2)
+            if (_opt.LogDepth >= (KLogMessage.LogDepth)2)
             {
                 // The message is rebuilt for each write, so the second write picks up the updated
                 // msg text while level and event type stay the same.
@@ -76,7 +76,7 @@ namespace CatalogBase
             // This text uses _name, which was assigned just above, so it matches the name passed
             // in.
             msg = $"Initialized CBFolderProperty: {_name}";
-            if (_opt.LogDepth >= 2)
+            if (_opt.LogDepth >= (KLogMessage.LogDepth)2)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, default(KLogMessage.LogDepth));
                 this.klog.writeOneLog(

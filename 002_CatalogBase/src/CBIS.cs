@@ -144,6 +144,19 @@ namespace CatalogBase
                 throw new Exception(msg);
             }
         }
+        // Database-free constructor for a graph built from a manifest: no catalog is loaded; the
+        // caller attaches it.
+        internal CBIS(CBOptions opt, CBServer cbServer, string name, string path, KLog klog)
+        {
+            _opt = opt;
+            this.klog = klog;
+            this.BaseFont = cbServer.BaseFont;
+            _cbserver = cbServer;
+            _cbcomparison = new CBComparison();
+            _name = name;
+            _path = path + name + @"\";
+            _cbobject = new CBObject(this);
+        }
         #endregion
         #region ToString
         public override string ToString()

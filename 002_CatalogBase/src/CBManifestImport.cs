@@ -480,8 +480,8 @@ namespace CatalogBase
             CBReference.EnumReferenceScope scope = ParseEnum(mp.Scope, contextScope);
             CBParameter.ParameterValueState valueState = ParseEnum(mp.ValueState,
                 (CBParameter.ParameterValueState)(!string.IsNullOrEmpty(mp.ReferencedVariableName)
-                    ? (int)CBParameter.ParameterValueState.ReferencedEnvironmentVariable
-                    : (int)CBParameter.ParameterValueState.NotSet));
+                    ? (int)CBParameter.ParameterValueState.Referenced
+                    : (int)CBParameter.ParameterValueState.Design));
 
             object defaultValue = FromInvariantString(mp.DefaultValue, mp.DataType) ?? string.Empty;
             object designDefaultValue = FromInvariantString(mp.DesignDefaultValue, mp.DataType) ?? defaultValue;

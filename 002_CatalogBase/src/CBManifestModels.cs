@@ -144,6 +144,18 @@ namespace CatalogBase
         public List<CBManifestReference> References { get; set; } = new List<CBManifestReference>();
     }
 
+    internal class CBManifestConnection
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; }
+        [JsonProperty("scope")]
+        public string Scope { get; set; }
+        [JsonProperty("parameters")]
+        public List<CBManifestParameter> Parameters { get; set; } = new List<CBManifestParameter>();
+        [JsonProperty("references")]
+        public List<CBManifestReference> References { get; set; } = new List<CBManifestReference>();
+    }
+
     internal class CBManifestPackage
     {
         [JsonProperty("name")]

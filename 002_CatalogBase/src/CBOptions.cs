@@ -25,6 +25,17 @@ namespace CatalogBase
         bool _ignorePackageProperties = true;
         bool _IgnoreConnections = false;
         KLogMessage.LogDepth _logdepth = KLogMessage.LogDepth.No;
+
+        /// <summary>How much of a package's content is read for compare.</summary>
+        public enum PackageContentDepthLevel { None, TopProperties, AllProperties, IncludeScriptBodies }
+
+        // Depth names some files compare LogDepth against, with the values they mean.
+        public static class OutputLogDepth { public const KLogMessage.LogDepth Minimal = KLogMessage.LogDepth.Minimal, Verbose = KLogMessage.LogDepth.Verbose; }
+        public static class logDepth { public const KLogMessage.LogDepth Medium = KLogMessage.LogDepth.Medium; }
+        public static class LogLevelDepth { public const KLogMessage.LogDepth Medium = KLogMessage.LogDepth.Medium, High = KLogMessage.LogDepth.Heavy; }
+        public static class ELogDepth { public const KLogMessage.LogDepth Minimal = KLogMessage.LogDepth.Minimal; }
+        public static class LOG_DEPTH { public const KLogMessage.LogDepth Simple = KLogMessage.LogDepth.SIMPLE; }
+        public static class LogLevel { public const KLogMessage.LogDepth Basic = KLogMessage.LogDepth.Basic; }
         // The export and import folders default to the user's Documents folder. AdminFolder alone
         // defaults to an empty string.
         public string SccPacFileFolder { get; set; } = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);

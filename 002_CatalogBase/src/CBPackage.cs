@@ -177,6 +177,10 @@ namespace CatalogBase
     /// </summary>
     public bool IsParentPackage { get; set; }
     /// <summary>
+    /// Gets or sets the package content read from the .dtsx (CBPackageContentLoader).
+    /// </summary>
+    public CBPackageContent PackageContent { get; set; }
+    /// <summary>
     /// Gets or sets the references.
     /// </summary>
     public List<CBReference> References { get; set; }

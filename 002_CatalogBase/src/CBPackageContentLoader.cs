@@ -28,8 +28,8 @@ namespace CatalogBase
             var project = pkg.Project;
             // A cached null is not kept, so a project whose blob was missing or NULL is queried
             // again on every call.
-            if (project.CachedIspacBytes != null)
-                return project.CachedIspacBytes;
+            if (project.ProjectBytes != null)
+                return project.ProjectBytes;
 
             string folderName  = project.Folder?.Name;
             string projectName = project.Name;
@@ -52,7 +52,7 @@ namespace CatalogBase
                     // A NULL column gives null. Any other non-binary type would throw an
                     // InvalidCastException here.
                     byte[] bytes = val == DBNull.Value ? null : (byte[])val;
-                    project.CachedIspacBytes = bytes;
+                    project.ProjectBytes = bytes;
                     return bytes;
                 }
             }

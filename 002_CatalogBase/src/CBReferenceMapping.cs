@@ -112,9 +112,9 @@ namespace CatalogBase
 
 
 
-        // This flag is private and is set only by the constructor. It decides whether
-        // ParameterValueString shows the variable's value or a mask.
-        bool Sensitive { get; set; }
+        // This flag is set only by the constructor. It decides whether ParameterValueString shows
+        // the variable's value or a mask.
+        internal bool Sensitive { get; set; }
 
         // reference, environmentvariable, parameter and the environment and folder chain are all
         // dereferenced inside the try, so a null in any of them is logged and rethrown. The later

@@ -146,6 +146,20 @@ namespace CatalogBase
                 this.klog.writeOneLog(klm, TelemetryPath);
             }
         }
+        // Database-free constructor for a graph built from a manifest: it sets the node up as the
+        // full constructor does but loads nothing; the caller attaches the IS node.
+        internal CBServer(CBOptions opt, string name, KLog klog, Font baseFont)
+        {
+            _opt = opt;
+            this.klog = klog;
+            this.BaseFont = baseFont;
+            _name = name;
+            _querySafeName = CBUtil.returnQuerySafeName(name, "server");
+            _fileSafeName = CBUtil.returnFileSafeName(name, "server");
+            _path = @"\" + _querySafeName + @"\";
+            _cbcomparison = new CBComparison();
+            _cbobject = new CBObject(this);
+        }
         #endregion
         #region ToString
         public override string ToString()
