@@ -227,8 +227,8 @@ namespace ALog
             // shifts or splits the CSV columns. The date uses a fixed format with a 24-hour hour
             // and no leading zero, for example "03/07/2024 9:05:01".
             sb.Append(DateTime.Now.ToString("MM/dd/yyyy H:mm:ss") + "," +
-                kLM.Event.ToString() + "," +
-                kLM.Level.ToString() + "," +
+                KLogMessage.DeclaredName(kLM.Event) + "," +
+                KLogMessage.DeclaredName(kLM.Level) + "," +
                 kLM.Class + "," +
                 kLM.Method + "," +
                 kLM.Message + "\r\n"

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using System.Security.Permissions;
 
 
@@ -132,7 +134,7 @@ namespace ALog
             Extreme,
 
             // The names the calling files use for these depths; a depth kept as text is written by its
-            // four names above (see DILMOptions.DilmLogDepth), which these share their values with.
+            // four names above (DeclaredName), which these share their values with.
             None = Light, No = Light, No_Db = Light, NoValues = Light, Minimal = Light, Minimum = Light, Low = Light, low = Light, Basic = Light, BASIC = Light,
             SIMPLE = Light, Essential = Light, Important = Light, One = Light, Level1 = Light, LOG_DEPTH_1 = Light, NAME_ONLY = Light, A = Light, Info = Light, LogLight = Light,
             Normal = Medium, NORMAL = Medium, MEDIUM = Medium, MidLevel = Medium, semi = Medium, Two = Medium, CLASS_NAME_AND_METHOD = Medium, Method = Medium,
@@ -141,6 +143,16 @@ namespace ALog
             ALL = Extreme, FULL = Extreme, Trace = Extreme, Level4 = Extreme, LogExtreme = Extreme
         }
 
+
+        /// <summary>
+        /// The name a value of these enums is declared under first. The enums give the callers'
+        /// other names the same values, and Enum.ToString may pick any of them.
+        /// </summary>
+        public static string DeclaredName(Enum value)
+        {
+            return value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static)
+                .OrderBy(f => f.MetadataToken).First(f => value.Equals(f.GetValue(null))).Name;
+        }
 
         /// <summary>
         /// Instantiate an empty Log Message

@@ -115,7 +115,7 @@ namespace CatalogBase
                     "SCCPACFileFolder:{22}\n " +
                     "ClearScriptTargetDirectory:{23}\n " +
                     " -- Options Settings End --",
-                    this.LogDepth.ToString(), //0
+                    KLogMessage.DeclaredName(this.LogDepth), //0
                     this.AssumeSensitiveValuesDoNotMatch.ToString(), //1
                     this.AutomaticallyExpandDifferencesAfterCompare.ToString(), //2
                     this.DontShowConnectionOverridesDeployConfirmationDialog.ToString(), //3

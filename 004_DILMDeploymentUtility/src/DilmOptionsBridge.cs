@@ -16,7 +16,7 @@ namespace DILMDeploymentUtility
         {
             return new DILMOptions.DilmOptions
             {
-                LogDepth = o.LogDepth,
+                LogDepth = (DilmLogDepth)o.LogDepth,
                 LogFileRetentionDays = o.LogFileRetentionDays,
                 LogToTheCloud = o.LogToTheCloud,
                 StoreQueryResults = o.StoreQueryResults,
@@ -33,7 +33,7 @@ namespace DILMDeploymentUtility
         /// </summary>
         internal static void ApplyTo(DILMOptions.DilmOptions d, SPOptions o)
         {
-            o.LogDepth = d.LogDepth;
+            o.LogDepth = (ALog.KLogMessage.LogDepth)d.LogDepth;
             o.LogFileRetentionDays = d.LogFileRetentionDays;
             o.LogToTheCloud = d.LogToTheCloud;
             o.StoreQueryResults = d.StoreQueryResults;

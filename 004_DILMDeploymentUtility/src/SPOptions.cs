@@ -66,7 +66,7 @@ namespace DILMDeploymentUtility
             try
             {
                 return string.Format("\r\n -- Options Settings Start --\r\n LogDepth:{0}\r\n LogFileRetentionDays:{1}\r\n LogToTheCloud:{2}\r\n StoreQueryResults: {3}\r\n ResultsPath: {4}\r\n ResultsBaseFileName: {5}\r\n SkipFileMask: {6}\r\n -- Options Settings End --"
-                    , LogDepth.ToString(), LogFileRetentionDays.ToString(), LogToTheCloud.ToString(), StoreQueryResults.ToString(), ResultsFolderPath, ResultsBaseFileName, SkipFileMask);
+                    , KLogMessage.DeclaredName(LogDepth), LogFileRetentionDays.ToString(), LogToTheCloud.ToString(), StoreQueryResults.ToString(), ResultsFolderPath, ResultsBaseFileName, SkipFileMask);
  
             }
             catch (Exception ex)

@@ -9,6 +9,7 @@ using System.Text;
 using System.Windows.Forms;
 using Microsoft.Data.SqlClient;
 using ALog;
+using CatalogBase;
 using DILMLicense;
 using DILMNotification;
 using DILMUpdate;
@@ -554,7 +555,7 @@ namespace DILMDeploymentUtility
             }
 
             //Save the Upload Options
-            Properties.Settings.Default.LogDepth = ((DILMOptions.DilmLogDepth)opt.LogDepth).ToString();
+            Properties.Settings.Default.LogDepth = KLogMessage.DeclaredName(opt.LogDepth);
             Properties.Settings.Default.LogFileRetentionDays = opt.LogFileRetentionDays;
             Properties.Settings.Default.LogToTheCloud = opt.LogToTheCloud;
             Properties.Settings.Default.StoreQueryResults = opt.StoreQueryResults;
@@ -3972,7 +3973,7 @@ namespace DILMDeploymentUtility
         /// </summary>
         private void updateOptions(frmOptions optionsForm)
         {
-            string value = ((DILMOptions.DilmLogDepth)optionsForm.LogDepth).ToString();
+            string value = KLogMessage.DeclaredName(optionsForm.LogDepth);
             // Unrecognised depth names fall back to Light, as in InitOptions.
             switch (value)
             {

@@ -64,7 +64,7 @@ namespace DILMDeploymentUtility
             this.ResultsFolderPath = Options.ResultsFolderPath;
             this.ResultsBaseFileName = Options.ResultsBaseFileName;
 
-            this.cmbLogDepth.Text = ((DILMOptions.DilmLogDepth)this.LogDepth).ToString();
+            this.cmbLogDepth.Text = KLogMessage.DeclaredName(this.LogDepth);
             this.cmbLogFileRetentionDays.Text = this.LogFileRetentionDays.ToString();
             this.chkLogToTheCloud.Checked = this.LogToTheCloud;
             this.txtAdminFolder.Text = this.AdminFolder;
@@ -99,7 +99,7 @@ namespace DILMDeploymentUtility
             }
             set
             {
-                this.cmbLogDepth.Text = ((DILMOptions.DilmLogDepth)value).ToString();
+                this.cmbLogDepth.Text = KLogMessage.DeclaredName(value);
             }
         }
 
@@ -298,7 +298,7 @@ namespace DILMDeploymentUtility
 
             Properties.Settings.Default.OptionsFilePath = fileName;
             // LogDepth is stored as the enum name, e.g. "Heavy".
-            Properties.Settings.Default.LogDepth = ((DILMOptions.DilmLogDepth)this.LogDepth).ToString();
+            Properties.Settings.Default.LogDepth = KLogMessage.DeclaredName(this.LogDepth);
             Properties.Settings.Default.LogFileRetentionDays = this.LogFileRetentionDays;
             Properties.Settings.Default.LogToTheCloud = this.LogToTheCloud;
             Properties.Settings.Default.AdminFolder = this.AdminFolder;

@@ -1,0 +1,63 @@
+using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using DILMDeploymentUtility;
+
+namespace DILM.Tests
+{
+    /// <summary>
+    /// The program's main window as Program.Main creates it, started with the given command line
+    /// (what a double-click on a PAC file passes), with access to its controls by name.
+    /// </summary>
+    internal sealed class ProgramWindow : IDisposable
+    {
+        // Mono keeps the command line that Environment.GetCommandLineArgs returns; the test host's
+        // own arguments would otherwise reach frmMain_Load as the file to open.
+        [DllImport("__Internal", CharSet = CharSet.Ansi)]
+        static extern int mono_runtime_set_main_args(int argc, string[] argv);
+
+        public readonly frmMain Form;
+
+        public ProgramWindow(params string[] fileToOpen)
+        {
+            string[] commandLine = new string[fileToOpen.Length + 1];
+            commandLine[0] = typeof(frmMain).Assembly.Location;
+            fileToOpen.CopyTo(commandLine, 1);
+            mono_runtime_set_main_args(commandLine.Length, commandLine);
+
+            Form = new frmMain();
+            Form.Show();
+            Application.DoEvents();
+        }
+
+        public T Get<T>(string name)
+        {
+            return (T)typeof(frmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+        }
+
+        public void Set(string name, object value)
+        {
+            typeof(frmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, value);
+        }
+
+        public void Click(string menuItem)
+        {
+            Get<ToolStripMenuItem>(menuItem).PerformClick();
+        }
+
+        public string Status
+        {
+            get { return Get<TextBox>("txtStatus").Text; }
+        }
+
+        public void Dispose()
+        {
+            if (!Form.IsDisposed)
+            {
+                Form.Close();
+                Form.Dispose();
+            }
+        }
+    }
+}
