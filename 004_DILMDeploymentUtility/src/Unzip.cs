@@ -77,7 +77,7 @@ namespace DILMDeploymentUtility
             {
                 string fPath = decompressZipFile(path);
                 //get rid of the trailing portion in path I think we getting the zip file name.  Usually the extension should be a zip folder
-                string zipFileName = path.Substring(path.LastIndexOf(@"\") + 1).Replace("." + extension, "");
+                string zipFileName = path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1).Replace("." + extension, "");
                 if (catalogs == null)
                 {
                     catalogs = new Catalogs(zipFileName);
@@ -286,7 +286,7 @@ namespace DILMDeploymentUtility
             {
                 string fExt = path.Substring(path.LastIndexOf(".") + 1);
                 string fPath = decompressZipFile(path);
-                string zipFileName = path.Substring(path.LastIndexOf(@"\") + 1).Replace("." + fExt, "");
+                string zipFileName = path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1).Replace("." + fExt, "");
                 if (folders == null)
                 {
                     folders = new CatalogFolders();
@@ -382,7 +382,7 @@ namespace DILMDeploymentUtility
                 { tempfile = tempfile + @"\"; }
 
                 string fileExtension = path.Substring(path.LastIndexOf(".") + 1);
-                string zipFileName = path.Substring(path.LastIndexOf(@"\") + 1).Replace("." + fileExtension, "");
+                string zipFileName = path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1).Replace("." + fileExtension, "");
                 tempfile = tempfile + zipFileName;
                 if (!tempfile.EndsWith(@"\"))
                 { tempfile = tempfile + @"\"; }

@@ -803,9 +803,9 @@ namespace DILMDeploymentUtility
         /// <returns>The Catalog name.</returns>
         private string parseCatalogName(string filePath)
         {
-            // Takes the file name between the last backslash and the last dot:
-            // "C:\pac\Sales.catpac" gives "Sales". With no backslash the name starts at index 0.
-            // If the last dot lies before the last backslash, the result is "".
+            // Takes the file name between the last path separator and the last dot:
+            // "C:\pac\Sales.catpac" gives "Sales". With no separator the name starts at index 0.
+            // If the last dot lies before the last separator, the result is "".
             string returnString = "";
             try
             {
@@ -815,7 +815,7 @@ namespace DILMDeploymentUtility
                     {
                         if (filePath.IndexOf(".") > 0)
                         {
-                            int from = filePath.LastIndexOf(@"\") + 1;
+                            int from = filePath.LastIndexOfAny(new[] { '\\', '/' }) + 1;
                             int to = filePath.LastIndexOf(".");
                             if (to > from)
                             {
