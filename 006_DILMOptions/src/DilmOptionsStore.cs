@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Web.Script.Serialization;
 
@@ -60,7 +62,7 @@ namespace DILMOptions
                 throw new ArgumentNullException("path");
 
             string json = File.ReadAllText(path);
-            DilmOptions loaded = new JavaScriptSerializer().Deserialize<DilmOptions>(json);
+            DilmOptions loaded = Serializer().Deserialize<DilmOptions>(json);
             // A file whose JSON is null deserializes to null, which becomes a default object.
             return loaded ?? new DilmOptions();
         }
@@ -74,8 +76,37 @@ namespace DILMOptions
                 throw new ArgumentNullException("options");
 
             // Every public property is written, including OptionsSchemaVersion as currently set.
-            string json = new JavaScriptSerializer().Serialize(options);
+            string json = Serializer().Serialize(options);
             File.WriteAllText(path, json);
+        }
+
+        private static JavaScriptSerializer Serializer()
+        {
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            serializer.RegisterConverters(new[] { new DateTimeOffsetConverter() });
+            return serializer;
+        }
+
+        /// <summary>
+        /// JavaScriptSerializer has no form of its own for DateTimeOffset (LastCheckAt): it is
+        /// written as its round-trip text, which keeps the offset.
+        /// </summary>
+        private sealed class DateTimeOffsetConverter : JavaScriptConverter
+        {
+            public override IEnumerable<Type> SupportedTypes
+            {
+                get { return new[] { typeof(DateTimeOffset), typeof(DateTimeOffset?) }; }
+            }
+
+            public override IDictionary<string, object> Serialize(object obj, JavaScriptSerializer serializer)
+            {
+                return new Dictionary<string, object> { { "o", ((DateTimeOffset)obj).ToString("o", CultureInfo.InvariantCulture) } };
+            }
+
+            public override object Deserialize(IDictionary<string, object> dictionary, Type type, JavaScriptSerializer serializer)
+            {
+                return DateTimeOffset.Parse((string)dictionary["o"], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            }
         }
 
         public static string GetCrossSessionPath(string appLocalFolderName)

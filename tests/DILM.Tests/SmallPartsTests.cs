@@ -115,5 +115,28 @@ namespace DILM.Tests
             Assert.Equal(DocOpenOutcome.NotAvailable, result.Outcome);
             Assert.Equal("Documentation is not configured for this application.", shown);
         }
+    
+        [Fact]
+        public void AProductTheManifestDoesNotListGoesOnlineOnlyOverHttpsThenOffersTheManager()
+        {
+            VelvoTroConfig.Reset();
+            VelvoTroConfig.DocumentationRootOverride = TestFolders.New();
+            VelvoTroConfig.Initialize("DILM Deployment Utility", "http://docs.example/dilm");
+            DocOpenResult result = null;
+
+            // A plain http fallback is refused, and no manager is installed.
+            string shown = Dialogs.Answer(DialogResult.OK, () => result = VelvoTro.VelvoTro.OpenDocumentation());
+            Assert.Equal(DocOpenOutcome.NotAvailable, result.Outcome);
+            Assert.StartsWith("Online documentation for DILM Deployment Utility could not be opened.\r\n\r\nInstall", shown);
+
+            // With a manager, the user is asked first; No leaves it closed.
+            VelvoTroConfig.ManagerExePathOverride = Path.Combine(TestFolders.New(), "Manager.exe");
+            File.WriteAllText(VelvoTroConfig.ManagerExePathOverride, "");
+            shown = Dialogs.Answer(DialogResult.No, () => result = VelvoTro.VelvoTro.OpenDocumentation());
+            Assert.EndsWith("Documentation manager to install a local copy?", shown);
+            Assert.Equal(DocOpenOutcome.NotAvailable, result.Outcome);
+            Assert.Equal("Online documentation for DILM Deployment Utility could not be opened.", result.Message);
+            VelvoTroConfig.Reset();
+        }
     }
 }
