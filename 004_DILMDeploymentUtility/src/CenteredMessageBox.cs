@@ -49,7 +49,6 @@ namespace DILMDeploymentUtility
                     if (i == (int)defaultButton / 0x100)
                     {
                         box.AcceptButton = button;
-                        box.ActiveControl = button;
                     }
                     if (results[i] == DialogResult.Cancel || results.Length == 1)
                     {

@@ -41,6 +41,12 @@ namespace DILM.Tests
             typeof(frmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, value);
         }
 
+        /// <summary>Calls a handler of the window, as the control it is wired to would.</summary>
+        public void Invoke(string handler, params object[] arguments)
+        {
+            typeof(frmMain).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, arguments);
+        }
+
         public void Click(string menuItem)
         {
             Get<ToolStripMenuItem>(menuItem).PerformClick();
