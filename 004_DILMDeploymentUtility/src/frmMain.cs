@@ -869,6 +869,10 @@ namespace DILMDeploymentUtility
                 // without its extension.
                 string catalogName = parseCatalogName(path);
 
+                // The sorter of an earlier load would place each node as it is added, by a
+                // comparer that only knows "1_" first, and scramble the deployment order.
+                tvFiles.TreeViewNodeSorter = null;
+                tvFiles.Sorted = false;
                 populateList(fileType, catalogName);
 
                 // Sort the tree view by Name, that will order it in alphabetical order          

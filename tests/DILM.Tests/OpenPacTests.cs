@@ -24,11 +24,10 @@ namespace DILM.Tests
             return nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
         }
 
-        /// <summary>The folder's artifacts, with its 1_ script sorted first.</summary>
+        /// <summary>The folder's artifacts in deployment order: its 1_ script, the projects, the other scripts.</summary>
         static void AssertArtifacts(TreeNode folder, params string[] expected)
         {
-            Assert.Equal(expected.OrderBy(e => e), Texts(folder.Nodes).OrderBy(t => t));
-            Assert.StartsWith("1_", folder.Nodes[0].Text);
+            Assert.Equal(expected, Texts(folder.Nodes));
         }
 
         static void AssertLeavesAreExtractedFiles(TreeNode folder)
