@@ -12,17 +12,12 @@ namespace DILM.Tests
     /// <summary>The program's start and the jobs of its main window that need no server.</summary>
     public class ProgramStartTests
     {
-        static string LogFile(ProgramWindow window)
-        {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), window.Get<string>("logFileName"));
-        }
-
         [Fact]
         public void StartUpWritesTheLogShowsTheSplashThenTheMainWindow()
         {
             using (var window = new ProgramWindow())
             {
-                string[] log = File.ReadAllLines(LogFile(window));
+                string[] log = File.ReadAllLines(window.LogFile);
                 Assert.Equal("Date,Event,Level,Class,Method,Message", log[0]);
                 Assert.Contains(log, line => line.Contains(",frmMain,InitLog,Log Initialized. Log Path: "));
                 Assert.Contains(log, line => line.EndsWith(",frmMain,frmMain,Application Starting"));
@@ -61,10 +56,10 @@ namespace DILM.Tests
         {
             using (var window = new ProgramWindow())
             {
-                string first = LogFile(window);
+                string first = window.LogFile;
                 window.Click("menuMainHelpStartNewLog");
 
-                string second = LogFile(window);
+                string second = window.LogFile;
                 Assert.NotEqual(first, second);
                 Assert.Contains(File.ReadAllLines(second), line => line.Contains("Starting New Log - Previous Log Path: "));
                 Assert.StartsWith("Closed out old log: ", window.Status);

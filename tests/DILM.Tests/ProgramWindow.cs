@@ -57,6 +57,29 @@ namespace DILM.Tests
             get { return Get<TextBox>("txtStatus").Text; }
         }
 
+        /// <summary>The log file the program writes in the home folder.</summary>
+        public string LogFile
+        {
+            get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Get<string>("logFileName")); }
+        }
+
+        /// <summary>Execute on this server, answering the confirmation; returns once the run has ended.</summary>
+        public void Execute(string server, DialogResult answer = DialogResult.Yes)
+        {
+            Get<TextBox>("txtServer").Text = server;
+            Dialogs.Answer(answer, () => Get<Button>("btnExecute").PerformClick());
+            WaitForDeployment();
+        }
+
+        public void WaitForDeployment()
+        {
+            while (Get<bool>("_isDeploying"))
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+
         public void Dispose()
         {
             if (!Form.IsDisposed)
