@@ -181,5 +181,22 @@ namespace DILM.Tests
                 Assert.Equal(0, (int)Scalar(server, "Select Count(*) From SSISDB.catalog.folders"));
             }
         }
+    
+        [Fact]
+        public void AFrameworkPacRunsItsScriptsInTheFramework25Database()
+        {
+            using (var server = new SqlStandIn())
+            using (var window = new ProgramWindow(TestPac.Write("Framework.fwpac",
+                ("Apps/1_create.sql", "Create Table dbo.Applications(ApplicationId int Not NULL Primary Key, ApplicationName nvarchar(255) Not NULL)\r\ngo\r\n"),
+                ("Apps/2_data.sql", "Insert Into dbo.Applications(ApplicationId, ApplicationName) Values(1, N'Loads'), (2, N'Sales')\r\ngo\r\nUpdate dbo.Applications Set ApplicationName = N'Loads v2' Where ApplicationId = 1"))))
+            {
+                // Opened from the command line, a framework PAC leaves the database box to the user.
+                window.Get<TextBox>("txtDatabase").Text = "Framework25";
+                window.Execute(server.Server);
+                Assert.Matches(@"^Deployment complete: 2 scripts in \d+ seconds?$", window.Status);
+                Assert.Equal(new[] { "Loads v2", "Sales" }, server.Query("Select ApplicationName From dbo.Applications Order By ApplicationId", "Framework25")
+                    .Rows.Cast<DataRow>().Select(r => (string)r[0]));
+            }
+        }
     }
 }
