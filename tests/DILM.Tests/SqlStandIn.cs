@@ -40,7 +40,8 @@ namespace DILM.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            process.StandardOutput.ReadLine();   // "... listening on ..."
+            if (process.StandardOutput.ReadLine() == null)   // "... listening on ..."
+                throw new InvalidOperationException("The SQL Server stand-in did not start: " + dll);
         }
 
         private static string Repository
