@@ -73,8 +73,8 @@ Where e.folder_id = folders.folder_id) As FolderEnvironmentCount"
                             , rmFolderId
                             , connection
                             , path1
-                            , Klog.LogFileFolder
-                            , Klog.LogFileName
+                            , klog.LogFileFolder
+                            , klog.LogFileName
                             , rmDescription
                             , rmCreatedByName
                             , rmProjectCount

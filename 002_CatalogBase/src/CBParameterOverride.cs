@@ -6,6 +6,8 @@ using System.ComponentModel;
 using System.Security.Permissions;
 
 [assembly: AssemblyVersion("4.6.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DILM.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CatalogBaseExample")]
 
 
 namespace CatalogBase

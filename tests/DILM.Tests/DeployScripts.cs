@@ -37,12 +37,12 @@ else
 ";
         }
 
-        public static string Environment(string folder, string environment)
+        public static string Environment(string folder, string environment, string password = "")
         {
             return @" -- " + environment + @" ENVIRONMENT VARIABLE VALUES --
 Declare @ServerName_0 sql_variant = N'sql01'
 Declare @BatchSize_1 int = 500
-Declare @Password_2 sql_variant = N'' -- = N'/* MANUALLY ENTER SENSITIVE PARAMETER VALUE HERE */'
+Declare @Password_2 sql_variant = N'" + password + @"' -- = N'/* MANUALLY ENTER SENSITIVE PARAMETER VALUE HERE */'
 " + Header + @"declare @EnvErrMsg varchar(100)
 declare @folder_id bigint
 If Not Exists(Select name From SSISDB.[catalog].folders Where name = N'" + folder + @"')
@@ -111,8 +111,10 @@ Else
 ";
         }
 
-        public static string Reference(string folder, string project, string environment)
+        /// <summary>A relative reference, or with environmentFolder an absolute one (reference type 'A').</summary>
+        public static string Reference(string folder, string project, string environment, string environmentFolder = null)
         {
+            string envFolder = environmentFolder ?? folder;
             return Header + @"declare @RefErrMsg varchar(100)
 If Not Exists(Select name From SSISDB.[catalog].folders Where name = N'" + folder + @"')
  begin
@@ -128,9 +130,9 @@ If Not Exists(Select pr.[name] From SSISDB.[catalog].projects pr Join SSISDB.[ca
   return
  end
 If Not Exists(Select env.[name] From SSISDB.[catalog].environments env Join SSISDB.[catalog].folders fld On fld.folder_id = env.folder_id
-              Where env.[name] = N'" + environment + @"' And fld.[name] = N'" + folder + @"')
+              Where env.[name] = N'" + environment + @"' And fld.[name] = N'" + envFolder + @"')
  begin
-  set @RefErrMsg = ' - " + folder + "/" + environment + @" environment does not exist.'
+  set @RefErrMsg = ' - " + envFolder + "/" + environment + @" environment does not exist.'
   raisError(@RefErrMsg, 16, 1)
   return
  end
@@ -138,7 +140,7 @@ If Not Exists(Select * From SSISDB.[catalog].environment_references er
               Join SSISDB.[catalog].projects cp On cp.project_id = er.project_id
               Join SSISDB.[catalog].folders cf On cf.folder_id = cp.folder_id
               Where cf.name = N'" + folder + @"' And cp.name = N'" + project + @"'
-                And er.environment_name = N'" + environment + @"' And er.environment_folder_name Is NULL)
+                And er.environment_name = N'" + environment + @"' And er.environment_folder_name " + (environmentFolder == null ? "Is NULL" : "= N'" + environmentFolder + "'") + @")
  begin
   Declare @reference_id bigint
   Exec [SSISDB].[catalog].[create_environment_reference]
@@ -146,9 +148,9 @@ If Not Exists(Select * From SSISDB.[catalog].environment_references er
      , @reference_id = @reference_id OUTPUT
      , @project_name = N'" + project + @"'
      , @folder_name = N'" + folder + @"'
-     , @environment_folder_name = NULL
-     , @reference_type = 'R'
-  print ' - Reference " + folder + "\\" + project + "[" + folder + "|" + environment + @"] created with id ' + Convert(varchar, @reference_id)
+     , @environment_folder_name = " + (environmentFolder == null ? "NULL" : "N'" + environmentFolder + "'") + @"
+     , @reference_type = '" + (environmentFolder == null ? "R" : "A") + @"'
+  print ' - Reference " + folder + "\\" + project + "[" + envFolder + "|" + environment + @"] created with id ' + Convert(varchar, @reference_id)
  end
 Exec [SSISDB].[catalog].[set_object_parameter_value]
      @object_type = 30 -- package
@@ -163,14 +165,14 @@ print ' - Reference Package Parameter Mapping BatchSize added / updated'
         }
 
         /// <summary>A PAC of one folder: the folder, its project, the literals, the environment and the reference.</summary>
-        public static (string, object)[] FolderEntries(string folder, string prefix = "")
+        public static (string, object)[] FolderEntries(string folder, string prefix = "", string password = "")
         {
             return new (string, object)[]
             {
                 (prefix + "1_SRV_SSISDB_" + folder + ".folder.sql", Folder(folder)),
                 (prefix + "2_SRV_SSISDB_[Loads].ispac", TestIspac.Build("Loads")),
                 (prefix + "3_SRV_SSISDB_" + folder + "_Loads_projectparameter.literals.sql", ProjectLiterals(folder, "Loads")),
-                (prefix + "4_SRV_SSISDB_" + folder + "_Prod.environment.sql", Environment(folder, "Prod")),
+                (prefix + "4_SRV_SSISDB_" + folder + "_Prod.environment.sql", Environment(folder, "Prod", password)),
                 (prefix + "5_SRV_SSISDB_" + folder + "_Loads_" + folder + "_Prod.projectreference.sql", Reference(folder, "Loads", "Prod"))
             };
         }

@@ -10,6 +10,11 @@ namespace DILM.Tests
     /// <summary>Execute: deploying a PAC from the program into the stand-in's SSIS catalog.</summary>
     public class ExecuteTests
     {
+        public ExecuteTests()
+        {
+            ProgramWindow.ResetSettings();
+        }
+
         static TreeNode[] Leaves(ProgramWindow window)
         {
             return All(window.Get<TreeView>("tvFiles").Nodes).Where(n => n.Nodes.Count == 0).ToArray();

@@ -10,6 +10,11 @@ namespace DILM.Tests
     {
         const string Script = "print 'x'";
 
+        public OpenPacTests()
+        {
+            ProgramWindow.ResetSettings();
+        }
+
         static string SccPac()
         {
             return TestPac.Write("Sales.sccpac",

@@ -12,6 +12,11 @@ namespace DILM.Tests
     /// <summary>The program's start and the jobs of its main window that need no server.</summary>
     public class ProgramStartTests
     {
+        public ProgramStartTests()
+        {
+            ProgramWindow.ResetSettings();
+        }
+
         [Fact]
         public void StartUpWritesTheLogShowsTheSplashThenTheMainWindow()
         {

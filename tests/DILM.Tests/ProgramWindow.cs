@@ -31,6 +31,14 @@ namespace DILM.Tests
             Application.DoEvents();
         }
 
+        /// <summary>The program's user settings back to their defaults, as on a new installation.</summary>
+        public static void ResetSettings()
+        {
+            var settings = (System.Configuration.ApplicationSettingsBase)typeof(frmMain).Assembly
+                .GetType("DILMDeploymentUtility.Properties.Settings").GetProperty("Default").GetValue(null);
+            settings.Reset();
+        }
+
         public T Get<T>(string name)
         {
             return (T)typeof(frmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);

@@ -13,6 +13,7 @@ namespace DILM.Tests
         public TestConnectionTests(Server standIn)
         {
             this.standIn = standIn;
+            ProgramWindow.ResetSettings();
         }
 
         [Fact]
