@@ -208,6 +208,9 @@ namespace CatalogBase
                 if (folder == null)
                 {
                     folder = new CBFolder(opt, environmentFolderName, this.Catalog, folderPath, logFileFolder, logFileName, this.klog);
+                    // The environment script quotes the folder's description, so it is set empty,
+                    // as a folder loaded from a catalog has it.
+                    folder.Description = String.Empty;
                 }
                 else
                 {
@@ -227,6 +230,8 @@ namespace CatalogBase
                         CBEnvironmentVariable variable = new CBEnvironmentVariable(this.opt, this.klog, name);
                         variable.DataType = configElement.ValueType;
                         variable.Value = configElement.ConfiguredValue;
+                        // The environment script quotes every variable's description too.
+                        variable.Description = String.Empty;
                         if (this.Environment.EnvironmentVariables == null)
                         {
                             this.Environment.EnvironmentVariables= new List<CBEnvironmentVariable>();

@@ -1197,9 +1197,11 @@ namespace CatalogBase
 
                             //Synch Environment scripts
                             lastMsg = "Generating Environment.Folder script for " + Environment.Folder.Name;
-                            // The connection script also includes the environment folder script,
-                            // which generateScript leaves out.
-                            ret += Environment.Folder.generateScript(folderFilePath, "");
+                            // The connection script also generates the environment folder script,
+                            // which generateScript leaves out. It is written to its own file below
+                            // but kept out of the returned batch: it declares @folder_id, as the
+                            // environment script does, and one batch cannot declare it twice.
+                            Environment.Folder.generateScript(folderFilePath, "");
 
                             lastMsg = "Generating Environment script for " + Environment.Name;
                             ret += Environment.generateScript(folderFilePath, deploy);
@@ -1535,9 +1537,11 @@ namespace CatalogBase
 
                 result = true;
                 
-                // The reference is removed from the project's list only after the server delete
-                // succeeds; on failure the exception is rethrown and the list is unchanged.
-                this.Project.References.Remove(this);
+                // The reference is removed from the list its scope put it in (the project's, the
+                // package's or the connection's) only after the server delete succeeds; on
+                // failure the exception is rethrown and the list is unchanged.
+                (this.ReferenceScope == EnumReferenceScope.Project ? this.Project.References
+                    : this.ReferenceScope == EnumReferenceScope.Package ? this.Package.References : this.Connection.References).Remove(this);
             }
             catch(Exception ex)
             {

@@ -91,8 +91,9 @@ namespace CatalogBase
                             }
 
                             // Keeps the path relative to the source. For example, source "C:\a\"
-                            // and file "C:\a\b\c.txt" give entry "b\c.txt".
-                            string entryName = filePath.Substring(zipSourcePath.Length);
+                            // and file "C:\a\b\c.txt" give entry "b\c.txt". Under Mono the listed
+                            // path is the source as given plus "/b/c.txt", so the "/" in front is cut.
+                            string entryName = filePath.Substring(zipSourcePath.Length).TrimStart(Path.DirectorySeparatorChar);
 
                             archive.CreateEntryFromFile(filePath, entryName, CompressionLevel.Fastest);
                         }

@@ -12,49 +12,15 @@ using Xunit;
 namespace DILM.Tests
 {
     /// <summary>002's catalog jobs, as a caller runs them, on catalogs the program deployed into stand-ins.</summary>
-    public class CatalogReadTests : IClassFixture<CatalogReadTests.Deployed>
+    [Collection("Deployed catalogs")]
+    public class CatalogReadTests
     {
-        /// <summary>Two folders deployed by the program into one stand-in, and again into a second whose Sales
-        /// literal is then changed. Finance refers to an environment that it then deletes; Sales also refers to
-        /// Finance's environment. Each environment has a sensitive variable.</summary>
-        public sealed class Deployed : IDisposable
-        {
-            public readonly SqlStandIn Server = new SqlStandIn(), Other = new SqlStandIn();
-
-            public Deployed()
-            {
-                var entries = DeployScripts.FolderEntries("Finance", "Finance/", "s3cret!").Concat(new (string, object)[]
-                {
-                    ("Finance/4_SRV_SSISDB_Finance_Retired.environment.sql", DeployScripts.Environment("Finance", "Retired")),
-                    ("Finance/5_SRV_SSISDB_Finance_Loads_Finance_Retired.projectreference.sql", DeployScripts.Reference("Finance", "Loads", "Retired")),
-                    ("Finance/6_SRV_SSISDB_Finance_Retired.sql", "Exec SSISDB.[catalog].delete_environment @folder_name = N'Finance', @environment_name = N'Retired'"),
-                    ("Sales/5_SRV_SSISDB_Sales_Loads_Finance_Prod.projectreference.sql", DeployScripts.Reference("Sales", "Loads", "Prod", "Finance"))
-                }).Concat(DeployScripts.FolderEntries("Sales", "Sales/", "s3cret!")).ToArray();
-                ProgramWindow.ResetSettings();
-                using (var window = new ProgramWindow(TestPac.Write("SRV_SSISDB.catpac", entries)))
-                {
-                    window.Execute(Server.Server);
-                    Assert.Matches(@"^Deployment complete: 14 scripts in \d+ seconds?$", window.Status);
-                    window.Execute(Other.Server);
-                    Assert.Matches(@"^Deployment complete: 14 scripts in \d+ seconds?$", window.Status);
-                }
-                Other.Query("Exec SSISDB.[catalog].set_object_parameter_value @object_type = 20, @folder_name = N'Sales', @project_name = N'Loads', "
-                    + "@parameter_name = N'Environment', @parameter_value = N'Staging'; Select 1");
-            }
-
-            public void Dispose()
-            {
-                Server.Dispose();
-                Other.Dispose();
-            }
-        }
-
-        readonly Deployed deployed;
+        readonly DeployedCatalogs deployed;
         readonly string logFolder = TestFolders.New();
         readonly KLog klog;
         readonly CBOptions opt = new CBOptions(7, KLogMessage.LogDepth.Light);
 
-        public CatalogReadTests(Deployed deployed)
+        public CatalogReadTests(DeployedCatalogs deployed)
         {
             this.deployed = deployed;
             klog = new KLog(logFolder, "catalog.log", false, "", "DILM.Tests", "1.0");

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Microsoft.Data.SqlClient;
 
 namespace DILM.Tests
@@ -17,6 +18,14 @@ namespace DILM.Tests
         private readonly Process process;
         public readonly string Server;
         public readonly string DataFolder = TestFolders.New();
+
+        /// <summary>With the thread pool's default minimum (one thread a core) the client under Mono stalled for
+        /// seconds between requests once many connections were open (002 leaves its connections open); a larger
+        /// minimum removes the stalls.</summary>
+        static SqlStandIn()
+        {
+            ThreadPool.SetMinThreads(64, 64);
+        }
 
         public SqlStandIn()
         {

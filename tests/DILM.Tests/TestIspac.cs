@@ -11,9 +11,9 @@ namespace DILM.Tests
         public const string Ssis = "www.microsoft.com/SqlServer/SSIS";
         public const string Dts = "www.microsoft.com/SqlServer/Dts";
 
-        /// <summary>A project with a project parameter, a project connection manager and two packages,
-        /// each with one package parameter and one package connection manager.</summary>
-        public static byte[] Build(string projectName, string environmentValue = "Dev")
+        /// <summary>A project with a project parameter (Environment unless named), a project connection manager
+        /// and two packages, each with one package parameter and one package connection manager.</summary>
+        public static byte[] Build(string projectName, string environmentValue = "Dev", string projectParameter = "Environment")
         {
             using (var ms = new MemoryStream())
             {
@@ -21,7 +21,7 @@ namespace DILM.Tests
                 {
                     Add(zip, "@Project.manifest", Manifest(projectName, environmentValue));
                     Add(zip, "Project.params", "<?xml version=\"1.0\"?><SSIS:Parameters xmlns:SSIS=\"" + Ssis + "\">"
-                        + Parameter("Environment", 18, environmentValue) + "</SSIS:Parameters>");
+                        + Parameter(projectParameter, 18, environmentValue) + "</SSIS:Parameters>");
                     Add(zip, "Target.conmgr", "<?xml version=\"1.0\"?><DTS:ConnectionManager xmlns:DTS=\"" + Dts + "\" DTS:ObjectName=\"Target\" DTS:DTSID=\"{"
                         + Guid.NewGuid() + "}\" DTS:CreationName=\"OLEDB\"><DTS:ObjectData><DTS:ConnectionManager DTS:ConnectionString=\"Data Source=.;Initial Catalog=Target;Provider=SQLNCLI11.1;Integrated Security=SSPI;\" /></DTS:ObjectData></DTS:ConnectionManager>");
                     Add(zip, "Extract.dtsx", Package("Extract", "BatchSize", 9, "500", "Source"));
