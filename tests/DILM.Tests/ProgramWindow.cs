@@ -36,6 +36,8 @@ namespace DILM.Tests
         {
             var settings = (System.Configuration.ApplicationSettingsBase)typeof(frmMain).Assembly
                 .GetType("DILMDeploymentUtility.Properties.Settings").GetProperty("Default").GetValue(null);
+            // Mono's settings provider resets only the values it has read already.
+            object read = settings["LogDepth"];
             settings.Reset();
         }
 
