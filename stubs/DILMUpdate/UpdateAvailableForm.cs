@@ -23,7 +23,7 @@ namespace DILMUpdate.UI
             bool mandatory = updateInfo != null && updateInfo.IsMandatory;
             Controls.Add(new Label
             {
-                Text = mandatory ? "A required update of " + Application.ProductName + " is available." : "A newer version of " + Application.ProductName + " is available.",
+                Text = mandatory ? "A required update of " + DILMUpdateConfig.ApplicationName + " is available." : "A newer version of " + DILMUpdateConfig.ApplicationName + " is available.",
                 Font = new Font(Font, FontStyle.Bold),
                 Location = new Point(12, 12),
                 Size = new Size(356, 20)
