@@ -53,13 +53,16 @@ namespace DILM.Tests
             get { return Application.OpenForms.OfType<UpdateAvailableForm>().FirstOrDefault(f => f.Visible); }
         }
 
-        /// <summary>Help > Check for Updates; returns the message it shows, or the update form (then closed) as "modal"/"modeless".</summary>
-        static string CheckForUpdates(ProgramWindow window)
+        /// <summary>
+        /// Runs the action and returns the message box it leads to, or the update form's labels after "modal " or
+        /// "modeless "; the form is closed.
+        /// </summary>
+        static string Shown(Action action)
         {
             string shown = null;
             Dialogs.Handle(() =>
             {
-                window.Click("menuMainHelpCheckForUpdates");
+                action();
                 Pump(() => shown != null || OpenUpdateForm != null);
             }, dialog =>
             {
@@ -73,6 +76,26 @@ namespace DILM.Tests
                 modeless.Close();
             }
             return shown;
+        }
+
+        static string CheckForUpdates(ProgramWindow window)
+        {
+            return Shown(() => window.Click("menuMainHelpCheckForUpdates"));
+        }
+
+        /// <summary>Starts the program with this newest version in the feed; returns what its update checker shows.</summary>
+        static string StartWithNewestVersion(string latestVersion, bool mandatory)
+        {
+            WriteFeed(latestVersion, mandatory);
+            ProgramWindow window = null;
+            try
+            {
+                return Shown(() => window = new ProgramWindow());
+            }
+            finally
+            {
+                window?.Dispose();
+            }
         }
 
         static string Labels(Form form)
@@ -105,28 +128,12 @@ namespace DILM.Tests
         [Fact]
         public void AtStartANewerVersionOpensTheUpdateFormAndAMandatoryOneOpensItModally()
         {
-            WriteFeed("2.0.0.0", false);
-            using (var window = new ProgramWindow())
-            {
-                Assert.True(Pump(() => OpenUpdateForm != null));
-                Assert.False(OpenUpdateForm.Modal);
-                Assert.Contains("Newest version: 2.0.0.0", Labels(OpenUpdateForm));
-            }
+            string shown = StartWithNewestVersion("2.0.0.0", false);
+            Assert.StartsWith("modeless A newer version of DILM Deployment Utility is available.", shown);
+            Assert.Contains("Newest version: 2.0.0.0", shown);
 
-            WriteFeed("2.1.0.0", true);
-            string shown = null;
-            Dialogs.Handle(() =>
-            {
-                using (var window = new ProgramWindow())
-                {
-                    Pump(() => shown != null);
-                }
-            }, dialog =>
-            {
-                shown = Labels(dialog);
-                dialog.DialogResult = DialogResult.OK;
-            });
-            Assert.StartsWith("A required update of DILM Deployment Utility is available.", shown);
+            shown = StartWithNewestVersion("2.1.0.0", true);
+            Assert.StartsWith("modal A required update of DILM Deployment Utility is available.", shown);
             Assert.Contains("Newest version: 2.1.0.0", shown);
         }
 
@@ -159,17 +166,7 @@ namespace DILM.Tests
                 button("Mark as read").PerformClick();
                 Assert.True(Pump(() => count() == 0));
 
-                string shown = null;
-                Dialogs.Handle(() =>
-                {
-                    button("Open").PerformClick();
-                    Pump(() => shown != null);
-                }, dialog =>
-                {
-                    shown = Dialogs.Text(dialog);
-                    dialog.DialogResult = DialogResult.OK;
-                });
-                Assert.Equal("You are running the latest version (1.0.0.0).", shown);
+                Assert.Equal("You are running the latest version (1.0.0.0).", Shown(() => button("Open").PerformClick()));
                 Assert.False(panel.Visible);
             }
         }
