@@ -95,6 +95,7 @@ namespace DILM.Tests
             }
             Assert.Contains("\"LogDepth\":1", File.ReadAllText(optionsFile).Replace(" ", ""));
 
+            ProgramWindow.ReloadSettings();
             using (var window = new ProgramWindow())
             {
                 string shown = null, loaded = null;
@@ -128,6 +129,7 @@ namespace DILM.Tests
                 window.Form.Bounds = bounds;
                 window.Form.Close();
             }
+            ProgramWindow.ReloadSettings();
             using (var window = new ProgramWindow())
             {
                 Assert.Equal(FormWindowState.Normal, window.Form.WindowState);

@@ -34,11 +34,32 @@ namespace DILM.Tests
         /// <summary>The program's user settings back to their defaults, as on a new installation.</summary>
         public static void ResetSettings()
         {
-            var settings = (System.Configuration.ApplicationSettingsBase)typeof(frmMain).Assembly
-                .GetType("DILMDeploymentUtility.Properties.Settings").GetProperty("Default").GetValue(null);
+            var settings = Settings;
             // Mono's settings provider resets only the values it has read already.
             object read = settings["LogDepth"];
+            // Mono's provider takes its defaults from the entry assembly's configuration file, and
+            // the test host has none: it reads the program's own, as it does in the program.
+            object provider = settings.Providers["LocalFileSettingsProvider"];
+            object store = provider.GetType().GetField("impl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(provider);
+            var files = (System.Configuration.ExeConfigurationFileMap)store.GetType()
+                .GetField("exeMapCurrent", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(store);
+            files.ExeConfigFilename = typeof(frmMain).Assembly.Location + ".config";
             settings.Reset();
+        }
+
+        /// <summary>The program's user settings read back from their file, as a new process reads them.</summary>
+        public static void ReloadSettings()
+        {
+            Settings.Reload();
+        }
+
+        static System.Configuration.ApplicationSettingsBase Settings
+        {
+            get
+            {
+                return (System.Configuration.ApplicationSettingsBase)typeof(frmMain).Assembly
+                    .GetType("DILMDeploymentUtility.Properties.Settings").GetProperty("Default").GetValue(null);
+            }
         }
 
         public T Get<T>(string name)
