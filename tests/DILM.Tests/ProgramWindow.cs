@@ -19,6 +19,19 @@ namespace DILM.Tests
 
         public readonly frmMain Form;
 
+        static ProgramWindow()
+        {
+            // Mono's settings provider takes its defaults from the entry assembly's configuration
+            // file, and the test host has none: before its first read it is pointed at the
+            // program's own, which it reads in the program.
+            const BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
+            object provider = Settings.Providers["LocalFileSettingsProvider"];
+            object store = provider.GetType().GetField("impl", own).GetValue(provider);
+            store.GetType().GetMethod("CreateExeMap", own).Invoke(store, null);
+            ((System.Configuration.ExeConfigurationFileMap)store.GetType().GetField("exeMapCurrent", own).GetValue(store))
+                .ExeConfigFilename = typeof(frmMain).Assembly.Location + ".config";
+        }
+
         public ProgramWindow(params string[] fileToOpen)
         {
             string[] commandLine = new string[fileToOpen.Length + 1];
@@ -34,17 +47,9 @@ namespace DILM.Tests
         /// <summary>The program's user settings back to their defaults, as on a new installation.</summary>
         public static void ResetSettings()
         {
-            var settings = Settings;
             // Mono's settings provider resets only the values it has read already.
-            object read = settings["LogDepth"];
-            // Mono's provider takes its defaults from the entry assembly's configuration file, and
-            // the test host has none: it reads the program's own, as it does in the program.
-            object provider = settings.Providers["LocalFileSettingsProvider"];
-            object store = provider.GetType().GetField("impl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(provider);
-            var files = (System.Configuration.ExeConfigurationFileMap)store.GetType()
-                .GetField("exeMapCurrent", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(store);
-            files.ExeConfigFilename = typeof(frmMain).Assembly.Location + ".config";
-            settings.Reset();
+            object read = Settings["LogDepth"];
+            Settings.Reset();
         }
 
         /// <summary>The program's user settings read back from their file, as a new process reads them.</summary>
