@@ -50,7 +50,7 @@ namespace DILM.Tests
 
         static UpdateAvailableForm OpenUpdateForm
         {
-            get { return Application.OpenForms.OfType<UpdateAvailableForm>().FirstOrDefault(f => f.Visible); }
+            get { return Application.OpenForms.OfType<UpdateAvailableForm>().FirstOrDefault(f => f.Visible && !f.Modal); }
         }
 
         /// <summary>
@@ -73,7 +73,8 @@ namespace DILM.Tests
             if (shown == null && modeless != null)
             {
                 shown = "modeless " + Labels(modeless);
-                modeless.Close();
+                // Mono refuses Close while the form it holds active is a modal one, even one already closed.
+                modeless.Dispose();
             }
             return shown;
         }
