@@ -174,13 +174,15 @@ namespace DILMDeploymentUtility
             st.IsSplash = true;
             st.Show();
             st.Refresh();
+            Application.DoEvents();
 
             // Check registration status from database (dilmSuiteDb) - Simple blocking call
             st.Status = returnDILMSuiteDBConnectionStatus();
-            // Shown and refreshed again so the splash paints the registration result before the
-            // sleep, during which no messages are pumped.
+            // Shown and refreshed again, and its pending messages run, so the splash paints the
+            // registration result before the sleep, during which no messages are pumped.
             st.Show();
             st.Refresh();
+            Application.DoEvents();
 
             //pause the app on the startup form for 2 seconds so it can be seen.
             System.Threading.Thread.Sleep(2000);
@@ -1703,10 +1705,11 @@ namespace DILMDeploymentUtility
                     setConnection();
                     // This flag is set when the Azure sign-in dialog was cancelled inside
                     // setConnection. It is cleared here so the next attempt starts clean, and no
-                    // worker is started. setConnection builds a new SqlConnection on each call, so
-                    // the InfoMessage handler attached below is attached once per connection and
-                    // does not pile up across runs.
-                    if (cancelConnectionOperation == true)
+                    // worker is started. An empty Database box, for which setConnection showed its
+                    // hint and opened nothing, stops the run the same way. setConnection builds a
+                    // new SqlConnection on each call, so the InfoMessage handler attached below is
+                    // attached once per connection and does not pile up across runs.
+                    if (cancelConnectionOperation == true || txtDatabase.Text == "")
                     {
                         this.Cursor = Cursors.Default;
                         cancelConnectionOperation = false;
@@ -1913,24 +1916,21 @@ namespace DILMDeploymentUtility
                         ErrorCount = deploymentErrors
                     });
 
-                    // success stays false only when executeFile throws. deploymentErrors counts
-                    // thrown exceptions only, and the exception text travels in ErrorMessage with
-                    // the finished report.
+                    // success is false when executeFile throws or reports a script or project
+                    // that failed. deploymentErrors counts both, and the exception text travels in
+                    // ErrorMessage with the finished report.
                     bool success = false;
                     string errorMessage = null;
                     try
                     {
-                        // executeFile returns true whenever no exception leaves it. That includes
-                        // a file that was not found, or a false return from executeSQL or
-                        // executeISPAC after they logged their own failure. Those outcomes reach
-                        // the tree here as success.
                         success = executeFile(scriptPath, artifactsCount, false);
                     }
                     catch (Exception ex)
                     {
-                        deploymentErrors++;
                         errorMessage = ex.Message;
                     }
+                    if (!success)
+                        deploymentErrors++;
 
                     // The results are written after every executed script, so the file grows as
                     // the run goes rather than only at the end.
@@ -2006,8 +2006,8 @@ namespace DILMDeploymentUtility
                 TreeNode node = FindNodeByPath(progress.ScriptPath);
                 if (node != null)
                 {
-                    // Blue marks a skipped script, green one that reported success, red one whose
-                    // run threw.
+                    // Blue marks a skipped script, green one that reported success, red one that
+                    // failed.
                     if (progress.WasSkipped)
                         node.ForeColor = Color.Blue;
                     else
@@ -2763,7 +2763,9 @@ namespace DILMDeploymentUtility
                 PrintOutput = new StringBuilder();
             // When results are stored, each file starts a fresh PrintOutput, which the finally
             // block below appends to the results file.
-            bool bDeployed = false;
+            // A false return from executeISPAC or executeSQL, which log their own failure, makes
+            // this false; a missing file or another suffix leaves it true.
+            bool bDeployed = true;
             try
             {
                 if (File.Exists(filePath))
@@ -2771,15 +2773,15 @@ namespace DILMDeploymentUtility
                     if (filePath.EndsWith(".ispac"))
                         if (executeISPAC(filePath))
                             artifactsSoFar += 1;
+                        else
+                            bDeployed = false;
                     if (filePath.EndsWith(".sql"))
                         if (executeSQL(filePath))
                             artifactsSoFar += 1;
+                        else
+                            bDeployed = false;
                     countStr = "(" + artifactsSoFar.ToString() + " of " + artifactsCount.ToString() + ")";
                 }
-                // This is set whenever no exception was thrown, including for a missing file or a
-                // false return from executeISPAC or executeSQL. Only artifactsSoFar reflects those
-                // returns.
-                bDeployed = true;
             }
             catch (Exception ex)
             {

@@ -139,13 +139,42 @@ namespace DILM.Tests
                 ("5_SRV_SSISDB_Sales_Loads_Sales_Prod.projectreference.sql", DeployScripts.Reference("Sales", "Loads", "Prod")))))
             {
                 window.Execute(server.Server);
-                Assert.Matches(@"^Deployment complete: 4 scripts in \d+ seconds?$", window.Status);
+                Assert.Matches(@"^Deployment complete: 4 scripts in \d+ seconds? \(3 errors\)$", window.Status);
                 string log = File.ReadAllText(window.LogFile);
                 Assert.Contains("Error - The Sales project folder does not exist.\nHas the Sales Folder been deployed to the SSIS Catalog on the " + server.Server + " server?", log);
                 Assert.Contains("Error - The Sales/Loads project does not exist.\nHas the Loads project (ispac file) been deployed in the Sales folder?", log);
                 // The environment script after them ran; RAISERROR and RETURN left no reference behind.
                 Assert.Equal(1, (int)Scalar(server, "Select Count(*) From SSISDB.catalog.environments"));
                 Assert.Equal(0, (int)Scalar(server, "Select Count(*) From SSISDB.catalog.environment_references"));
+            }
+        }
+
+        [Fact]
+        public void AScriptTheServerRefusesTurnsRedAndCountsAsAnErrorAndTheNextStillRuns()
+        {
+            using (var server = new SqlStandIn())
+            using (var window = new ProgramWindow(TestPac.Write("Apps.sfmpac",
+                ("1_Err.sql", "Print 'first'"), ("2_oops.sql", "SELEC nothing FROM nowhere"), ("3_after.sql", "Print 'after'"))))
+            {
+                window.Get<TextBox>("txtDatabase").Text = "Framework25";
+                window.Execute(server.Server);
+                Assert.Matches(@"^Deployment complete: 3 scripts in \d+ seconds? \(1 error\)$", window.Status);
+                Assert.Equal(new[] { Color.Green, Color.Red, Color.Green }, Leaves(window).Select(n => n.ForeColor));
+                Assert.Contains("Incorrect syntax near 'SELEC'", File.ReadAllText(window.LogFile));
+            }
+        }
+
+        [Fact]
+        public void ExecuteWithTheDatabaseBoxEmptyShowsTheHintAndDeploysNothing()
+        {
+            using (var window = new ProgramWindow(TestPac.Write("Apps.sfmpac", ("1_create.sql", "Print 'create'"))))
+            {
+                window.Get<TextBox>("txtServer").Text = "127.0.0.1,1";
+                string shown = Dialogs.Answer(DialogResult.Yes, () => window.Get<Button>("btnExecute").PerformClick());
+                Assert.Equal("Please enter a target Database.", shown);
+                Assert.Equal("Execute", window.Get<Button>("btnExecute").Text);
+                Assert.False(window.Get<bool>("_isDeploying"));
+                Assert.Equal(SystemColors.WindowText, Leaves(window).Single().ForeColor);
             }
         }
 
