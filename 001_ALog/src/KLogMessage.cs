@@ -55,9 +55,9 @@ namespace ALog
                 // "//", so no value can break the string quoting. Machine, Message and UserName
                 // additionally double single quotes, so "it's" becomes "it''s". Null Class,
                 // Method, Message or app fields produce an empty string rather than throwing.
-                // Control characters such as line breaks are not escaped. Depth and
+                // Control characters such as line breaks in Message are written as \u escapes. Depth and
                 // TargetCloudTable are not included.
-                return $"{{\"Class\":\"{this.Class?.Replace('"', '\'').Replace("\\", "//")}\",\"Event\":\"{this.Event}\",\"Level\":\"{this.Level}\",\"Machine\":\"{machine.Replace("'", "''")}\",\"Message\":\"{this.Message?.Replace('"', '\'').Replace("\\", "//").Replace("'", "''")}\",\"Method\":\"{this.Method?.Replace('"', '\'').Replace("\\", "//")}\",\"UserName\":\"{UserName?.Replace('"', '\'').Replace("\\", "//").Replace("'", "''")}\",\"AppVersion\":\"{this.ApplicationVersion?.Replace('"', '\'').Replace("\\", "//")}\",\"AppName\":\"{this.ApplicationName?.Replace('"', '\'').Replace("\\", "//")}\"}}";
+                return $"{{\"Class\":\"{this.Class?.Replace('"', '\'').Replace("\\", "//")}\",\"Event\":\"{this.Event}\",\"Level\":\"{this.Level}\",\"Machine\":\"{machine.Replace("'", "''")}\",\"Message\":\"{EscapeControlChars(this.Message?.Replace('"', '\'').Replace("\\", "//").Replace("'", "''"))}\",\"Method\":\"{this.Method?.Replace('"', '\'').Replace("\\", "//")}\",\"UserName\":\"{UserName?.Replace('"', '\'').Replace("\\", "//").Replace("'", "''")}\",\"AppVersion\":\"{this.ApplicationVersion?.Replace('"', '\'').Replace("\\", "//")}\",\"AppName\":\"{this.ApplicationName?.Replace('"', '\'').Replace("\\", "//")}\"}}";
             }
             catch (Exception e)
             {
@@ -67,6 +67,18 @@ namespace ALog
                 // posting this string would send text that is not JSON.
                 return "Error: " + message;
             }
+        }
+
+        private static string EscapeControlChars(string value)
+        {
+            if (value == null) return null;
+            var sb = new System.Text.StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
+                else sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         /// <summary>
