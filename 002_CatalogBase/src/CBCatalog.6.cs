@@ -413,6 +413,8 @@ namespace CatalogBase
 					   And ev.environment_id = e.environment_id
 					  Left Join SSISDB.[catalog].packages pkg
 						On pkg.project_id = pr.project_id
+					   And catparams.object_type = 30 -- package
+					   And pkg.[name] = catparams.[object_name]
 					  Where catparams.referenced_variable_name Is Not NULL
 					  Order By ParameterScopeEnum, ParameterID ".Replace("\t","");
 
@@ -424,7 +426,7 @@ namespace CatalogBase
 									 connection.Open();
 								 }
 
-								 SqlDataReader reader = cmd.ExecuteReader();
+								 using (SqlDataReader reader = cmd.ExecuteReader())
 
 								 while (reader.Read())
 								 {
