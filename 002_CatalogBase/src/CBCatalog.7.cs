@@ -227,7 +227,9 @@ Order By ProjectFolderName, ProjectName, PackageName, ConnectionName, ParameterN
                 {
                     connection.Open();
                 }
-                SqlDataReader reader = cmd.ExecuteReader();
+                using (cmd)
+                using (SqlDataReader reader = cmd.ExecuteReader())
+                {
 
                 Parameters = new List<CBParameter>();
 
@@ -350,6 +352,7 @@ Order By ProjectFolderName, ProjectName, PackageName, ConnectionName, ParameterN
                     // Parameters are appended to the shared catalog list in the query's sort
                     // order.
                     CBCatalog.Parameters.Add(parameter);
+                }
                 }
             }
             catch (Exception ex)
