@@ -43,7 +43,7 @@ namespace CatalogBase
                 // connection and reference name. ConnectionName takes a "CM.<name>.<property>"
                 // parameter and removes the "CM." prefix and the last dotted part. The union
                 // removes duplicate rows.
-                SqlCommand dr_references = new SqlCommand
+                using SqlCommand dr_references = new SqlCommand
                  (@"Select distinct -- 0. project references
    projectfolders.folder_id As ProjectFolderId
  , projects.project_id As ProjectId
@@ -250,7 +250,7 @@ Order By ProjectFolderName, ProjectName, PackageName, ConnectionName, ReferenceN
                 // caller owns closing it.
                 if (sqlConnection.State != ConnectionState.Open)
                     sqlConnection.Open();
-                var reader_refs = dr_references.ExecuteReader();
+                using var reader_refs = dr_references.ExecuteReader();
                 // This list is static, so every load replaces the list for all CBCatalog
                 // instances. A failure partway through leaves it holding only the rows read so
                 // far.
