@@ -235,13 +235,15 @@ Where catparams.referenced_variable_name Is Not NULL -- referenced parameters
 Order By ProjectFolderName, ProjectName, PackageName, ConnectionName, ReferenceName, EnvironmentFolderName, EnvironmentName, ParameterName ".Replace("\t", "");
 
                 // DEFAULT_TIMEOUT applies to the whole query, both Union halves included.
-                SqlCommand command = new SqlCommand(query, connection);
+                using (SqlCommand command = new SqlCommand(query, connection))
+                {
                 command.CommandTimeout = DEFAULT_TIMEOUT;
 
                 // Opens the connection only if it is closed, so a caller's open connection is
-                // reused. The reader is not closed here, so the connection stays busy with it.
+                // reused. The reader is closed when its block ends, which frees the connection.
                 if (connection.State != ConnectionState.Open) connection.Open();
-                SqlDataReader reader = command.ExecuteReader();
+                using (SqlDataReader reader = command.ExecuteReader())
+                {
                 // The list is replaced on every call, so earlier mappings are discarded. If the
                 // query throws, the list stays as it was before.
                 ReferenceMappings = new List<CBReferenceMapping>();
@@ -343,6 +345,8 @@ Order By ProjectFolderName, ProjectName, PackageName, ConnectionName, ReferenceN
                         , folderPath, Klog.LogFileFolder, Klog.LogFileName, klog, BaseFont, Convert.ToBoolean(sensitive), referenceScope);
 
                     ReferenceMappings.Add(tempReferenceMapping);
+                }
+                }
                 }
             }
             catch (Exception exc)
