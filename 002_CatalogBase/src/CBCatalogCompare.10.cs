@@ -120,7 +120,7 @@ namespace CatalogBase
 
                             // check the reference environment also has an environment in the target project
                             CBEnvironment targetReferenceEnvironment =
-                                targetFolder
+                                targetReferenceEnvironmentFolder
                                 .Environments
                                 .Find(e => e.Path == targetPackageReferencedEnvironmentPath);
 
@@ -153,7 +153,7 @@ namespace CatalogBase
                                     targetFolder = sourceReferenceFolder.deployFolder(
                                         sourceServer,
                                         targetServer,
-                                        sourceFolder);
+                                        sourceReferenceFolder);
 
                                     // refetch the folder
                                     targetReferenceFolder = CBFolder.getFolder(relReferenceFolderPath, targetServer);
@@ -195,7 +195,8 @@ namespace CatalogBase
                                     if (foundFolder == false)
                                     {
                                         // compute the folder path in the target server
-                                        environment.Folder.Path = targetServer.CBIS.Catalog.Path + @"Folders\" + environment.Folder.Name + @"\";
+                                        targetReferenceEnvironmentFolder.Path = targetServer.CBIS.Catalog.Path + @"Folders\" + environment.Folder.Name + @"\";
+                                        targetFolder = targetReferenceEnvironmentFolder;
                                         targetServer.CBIS.Catalog.Folders.Add(targetFolder);
                                     }
                                 }
@@ -335,6 +336,10 @@ namespace CatalogBase
                         // ---------------------------------------------------------------------
                         foreach (CBReference sourcePackageConnectionReference in sourcePackageConnection.References)
                         {
+                            if (sourcePackageConnectionReference.Broken == true)
+                            {
+                                continue;
+                            }
                             string sourcePackageConnectionReferenceEnvironmentFolderPath
                                 = sourcePackageConnectionReference.Environment.Folder.Path;
                             string targetPackageConnectionReferenceEnvironmentFolderPath
@@ -797,12 +802,10 @@ namespace CatalogBase
                                                 klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
                                             }
 
-                                            // The folder passed as the third argument is the
-                                            // source project folder, not the environment folder.
                                             sourceEnvironmentFolder.deployFolder(
                                                 sourceServer,
                                                 targetServer,
-                                                sourceProjectFolder);
+                                                sourceEnvironmentFolder);
                                             // refetch the folder
                                             // targetProjectFolder becomes the relative file folder reference
                                             targetProjectFolder = targetServer
