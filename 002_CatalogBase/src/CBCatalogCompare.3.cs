@@ -615,6 +615,7 @@ namespace CatalogBase
                                 bMatched = true;
                             if (bMatched)
                             {
+                                bMatched = false; // reset for next round
                                 // A same-named reference is marked matched only when both sides
                                 // have a mapping list. If either list is null, both references
                                 // stay unmatched.
@@ -802,14 +803,19 @@ namespace CatalogBase
                                                 // with the same name and equal ValueString. Without
                                                 // the clearing, flags left from an earlier
                                                 // comparison would survive.
+                                                foreach (CBValueEverywhereReference v1 in param1.ValuesEverywhereReferences)
+                                                {
+                                                    v1.Comparison.Matched = false;
+                                                    if (v1.ValuesEverywhereReferenceValue != null)
+                                                        v1.ValuesEverywhereReferenceValue.Comparison.Matched = false;
+                                                }
                                                 foreach (CBValueEverywhereReference v0 in param0.ValuesEverywhereReferences.OrderBy(v => v.Name))
                                                 {
                                                     v0.Comparison.Matched = false;
-                                                    v0.ValuesEverywhereReferenceValue.Comparison.Matched = false;
+                                                    if (v0.ValuesEverywhereReferenceValue != null)
+                                                        v0.ValuesEverywhereReferenceValue.Comparison.Matched = false;
                                                     foreach (CBValueEverywhereReference v1 in param1.ValuesEverywhereReferences.OrderBy(v => v.Name))
                                                     {
-                                                        v1.Comparison.Matched = false;
-                                                        v1.ValuesEverywhereReferenceValue.Comparison.Matched = false;
                                                         // We really only need to compare the values of the value-everywhere
                                                         if (v0.Name == v1.Name && v0.ValuesEverywhereReferenceValue != null && v1.ValuesEverywhereReferenceValue != null)
                                                         {
