@@ -104,11 +104,11 @@ namespace CatalogBase
                 {
                     foreach (CBEnvironment environment in folder.Environments)
                     {
-                        // An environment is walked only when it is not broken and
-                        // IgnoreCatalogBrokenEnvironments is false. When the option is true, no
-                        // environment in this folder is flagged or walked.
+                        // An environment is skipped only when it is broken and
+                        // IgnoreCatalogBrokenEnvironments is true. Every other environment in this
+                        // folder is flagged and walked.
                         bool compareEnvironment = false;
-                        if (!environment.Broken && !this.opt.IgnoreCatalogBrokenEnvironments)
+                        if (!environment.Broken || !this.opt.IgnoreCatalogBrokenEnvironments)
                         {
                             compareEnvironment = true;
                         }
