@@ -460,6 +460,7 @@ namespace CatalogBase
                     {
                         foldermatched = true;
                         foldermatched &= folder.Comparison.Matched;
+                        folder.Comparison.ContainerMatched = foldermatched;
                         if (folder.Environments != null && folder.Environments.Count > 0)
                         {
                             foreach (CBEnvironment environment in folder.Environments)
@@ -497,12 +498,14 @@ namespace CatalogBase
                             {
                                 projectmatched = true;
                                 projectmatched &= project.Comparison.Matched;
+                                project.Comparison.ContainerMatched = projectmatched;
                                 if (project.Parameters != null && project.Parameters.Count > 0)
                                 {
                                     foreach (CBParameter parameter in project.Parameters)
                                     {
                                         parametermatched = true;
-                                        parameter.Comparison.ContainerMatched = parameter.Comparison.Matched & parametermatched;
+                                        parametermatched &= parameter.Comparison.Matched;
+                                        parameter.Comparison.ContainerMatched = parametermatched;
                                         if (!parametermatched)
                                         {
                                             project.Comparison.ContainerMatched = false;
@@ -510,10 +513,9 @@ namespace CatalogBase
                                         }
                                     }
                                 }
-                                // The project's own value is written after its parameters are
-                                // visited, so it replaces anything the parameter loop set on the
-                                // project.
-                                project.Comparison.ContainerMatched = projectmatched;
+                                // The project's own value is combined with what its parameters
+                                // set, so a parameter mismatch is kept on the project.
+                                project.Comparison.ContainerMatched &= projectmatched;
                                 if (!projectmatched)
                                 {
                                     folder.Comparison.ContainerMatched = false;
@@ -568,9 +570,9 @@ namespace CatalogBase
                                 }
                             }
                         }
-                        // The folder's own value is written after all its children are visited, so
-                        // this final assignment decides the folder's ContainerMatched.
-                        folder.Comparison.ContainerMatched = foldermatched;
+                        // The folder's own value is combined with the results of all its children,
+                        // so a child mismatch is kept on the folder.
+                        folder.Comparison.ContainerMatched &= foldermatched;
                     }
                 }
             }

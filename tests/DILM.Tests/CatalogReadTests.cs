@@ -151,6 +151,8 @@ namespace DILM.Tests
                 Assert.True(financeLoads.Parameters.Single().Comparison.Matched);
                 Assert.False(salesLoads.Parameters.Single().Comparison.Matched);
                 Assert.True(salesLoads.Comparison.ContainsMismatch);
+                Assert.False(salesLoads.Comparison.ContainerMatched);
+                Assert.False(catalog.Folders[1].Comparison.ContainerMatched);
                 Assert.True(Extract(catalog, "Sales").Parameters.Single().Comparison.Matched);
                 Assert.False(salesLoads.Packages[1].Comparison.ContainsMismatch);
             }
