@@ -127,9 +127,9 @@ namespace CatalogBase
                             // An access-denied failure on the archive file is only logged, and its
                             // message is handed back to the caller instead of stopping the run.
                             // The match needs the exact text "Access to the path
-                            // '<sccDir><name>.sccpac' is denied.", so any other wording or path is
+                            // '<zipTargetPath><name>.sccpac' is denied.", so any other wording or path is
                             // rethrown.
-                            if (e.Message.Contains(@"Access to the path '" + sccDir + catZipFileName + @"' is denied."))
+                            if (e.Message.Contains(@"Access to the path '" + zipTargetPath + catZipFileName + @"' is denied."))
                             {
                                 accessDeniedBytesScript = e.Message;
                             }
@@ -298,7 +298,7 @@ namespace CatalogBase
                             // An access-denied failure on the archive file is only logged, and its
                             // message is returned to the caller instead of ending the run. Every
                             // other zip error is rethrown with the wording of the logged message.
-                            if (e.Message.Contains(@"Access to the path '" + sccDir + catZipFileName + @"' is denied."))
+                            if (e.Message.Contains(@"Access to the path '" + zipTargetPath + catZipFileName + @"' is denied."))
                             {
                                 accessDeniedBytesScript = e.Message;
                             }
