@@ -331,7 +331,7 @@ namespace CatalogBase
                                         // the target, so the package must already be deployed. A
                                         // null result is only logged below and the reference is
                                         // skipped.
-                                        CBPackage targetPackage = targetProject.Packages.Find(pkg => pkg.Path == targetPackagePath);
+                                        CBPackage targetPackage = targetProject?.Packages?.Find(pkg => pkg.Path == targetPackagePath);
 
 
                                         if ((deployPackageReference || deployPrPackageReference) && targetPackage == null)
@@ -359,7 +359,7 @@ namespace CatalogBase
                                                 rtnString += "   - " + msg + "\r\n";
                                                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype);
                                                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
-                                                sourcePackageReference.Environment.Folder.deployFolder(sourceServer, targetServer, sourceFolder);
+                                                sourcePackageReference.Environment.Folder.deployFolder(sourceServer, targetServer, sourcePackageReference.Environment.Folder);
                                                 targetServer = this.returnCBServer(connTarget, targetServerIndex, overWriteChoice, BaseFont, DateTime.Now, CBCatalog.CATALOGBASE_APPLICATION.Other);
                                                 CBFolder targetPackageReferenceEnvironmentFolder = targetServer.CBIS.Catalog.Folders.Find(dir => dir.Path == sourcePackageReferenceEnvironmentFolderPath);
                                             }
@@ -391,7 +391,7 @@ namespace CatalogBase
                                                     rtnString += "   - " + msg + "\r\n";
                                                     klm = new KLogMessage(sourceClass, method, msg, level, eventtype);
                                                     klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
-                                                    sourcePackageRelativeReferenceEnvironmentFolder.deployFolder(sourceServer, targetServer, sourceFolder);
+                                                    sourcePackageRelativeReferenceEnvironmentFolder.deployFolder(sourceServer, targetServer, sourcePackageRelativeReferenceEnvironmentFolder);
 
 
                                                     targetServer = this.returnCBServer(connTarget, targetServerIndex, overWriteChoice, BaseFont, DateTime.Now, CBCatalog.CATALOGBASE_APPLICATION.Other);
