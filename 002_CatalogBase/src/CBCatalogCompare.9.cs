@@ -116,10 +116,9 @@ namespace CatalogBase
                                         klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                     }
                                     resultMessage = resultMessage + "   - " + msg + "\r\n";
-                                    // The source project folder is passed as the third argument
-                                    // here, while the earlier folder deploy passes the
-                                    // environment's own folder.
-                                    sourceEnvironmentFolder.deployFolder(sourceServer, targetServer, sourceProjectFolder);
+                                    // The environment's own folder is passed as the third
+                                    // argument here, as in the earlier folder deploy.
+                                    sourceEnvironmentFolder.deployFolder(sourceServer, targetServer, sourceEnvironmentFolder);
                                     targetProjectFolder = targetServer.CBIS.Catalog.Folders.Find(f => f.Path == targetProjectFolder.Path);
                                     CBFolder resultProjectReferenceEnvironmentFolder = CBFolder.getFolder(targetProjectReferenceEnvironmentFolderPath, targetServer);
                                 }
@@ -283,10 +282,8 @@ namespace CatalogBase
                     foreach (CBEnvironment sourceEnvironment in sourceFolder.Environments)
                     {
                         CBFolder environmentFolder = sourceEnvironment.Folder;
-                        // The candidate folder path replaces the environment's name with its
-                        // folder's name inside the target folder path. This changes the path only
-                        // where the target path contains the environment name.
-                        string targetEnvironmentFolderPath = targetPath.Replace(sourceEnvironment.Name, sourceEnvironment.Folder.Name);
+                        // The candidate folder path is the target folder path itself.
+                        string targetEnvironmentFolderPath = targetPath;
                         targetEnvironmentFolder = targetServer.CBIS.Catalog.Folders.Find(f => f.Path == targetEnvironmentFolderPath);
                         if (targetEnvironmentFolder == null)
                         {
