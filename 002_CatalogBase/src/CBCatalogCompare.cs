@@ -343,9 +343,9 @@ namespace CatalogBase
             int int_PackReferenceMappings = 0;
             int int_SCCPAC = 0;
 
-            // The guards below skip the tree walk when server, CBIS or Folders is null. Lines
-            // 473-477 still read server.CBIS.Catalog.Folders and server.Name without checks, so
-            // any of those being null still throws there.
+            // The guards below skip the tree walk when server, CBIS or Folders is null. The
+            // statistics below still read server and server.Name without checks, so a null server
+            // still throws there.
             if (server != null)
             {
                 if (server.CBIS != null)
@@ -568,7 +568,7 @@ namespace CatalogBase
             }
             // The folder count is always taken from the catalog, even when the loop above found no
             // folders. The SCCPAC count is set equal to it, one per folder.
-            int_Folders = server.CBIS.Catalog.Folders.Count();
+            int_Folders = server.CBIS?.Catalog?.Folders?.Count() ?? 0;
             int_SCCPAC = int_Folders;
             // The total adds folders, environments, projects, the per-item literal counts, and the
             // reference counts at four levels. It leaves out packages, connections, parameter
