@@ -293,7 +293,7 @@ namespace CatalogBase
                 //Name of Property
                 int startIndex3 = path.IndexOf(endDelimiter3, startIndex1) + endDelimiter3.Length;
                 int endIndex4 = path.IndexOf(endDelimiter4, startIndex3);
-                if (endIndex4 > startIndex3)
+                if (endIndex4 > startIndex3 && path.IndexOf(endDelimiter3, startIndex1) >= 0)
                 {
                     int length3 = endIndex4 - startIndex3;
                     propertyName = path.Substring(startIndex3, length3);
