@@ -91,6 +91,7 @@ namespace CatalogBase
         {
             //Set options, no logging because they include debug flag
             this.Opt = opt;
+            this.klog = klog;
             // The log fields are shared members that each method overwrites, so the class label
             // and method label are set again before every message.
             sourceClass = "CBConnection";
@@ -199,7 +200,7 @@ namespace CatalogBase
 
                 // Parameters must already be non-null; otherwise the loop throws and only the
                 // catch path runs.
-                foreach (CBParameter parameter in this.Parameters)
+                foreach (CBParameter parameter in this.Parameters.ToList())
                 {
                     CBParameter param = new CBParameter(Opt, parameter.Project, parameter.Name, parameter.ReferencedVariableName, parameter.DesignDefaultValue, parameter.DefaultValue, parameter.SensitiveDefaultValue, parameter.ValueState, parameter.ValueSet, parameter.Sensitive, parameter.DataType, parameter.Path, LogFileFolder, LogFileName, klog, BaseFont, parameter.ParameterId, parameter.ParameterScope, parameter.Connection, parameter.PackageId, parameter.Package);
                     this.Parameters.Add(param);
@@ -256,7 +257,7 @@ namespace CatalogBase
                 string folderNameQuery = CBUtil.returnQuerySafeName(folderName, "folder");
                 string projectNameQuery = CBUtil.returnQuerySafeName(projectName, "project");
                 string packageNameQuery = CBUtil.returnQuerySafeName(packageName, "package");
-                foreach (CBParameter parameter in this.Parameters)
+                foreach (CBParameter parameter in this.Parameters.ToList())
                 {
                     CBParameter param = new CBParameter(Opt, parameter.Project, parameter.Name, parameter.ReferencedVariableName, parameter.DesignDefaultValue, parameter.DefaultValue, parameter.SensitiveDefaultValue, parameter.ValueState, parameter.ValueSet, parameter.Sensitive, parameter.DataType, parameter.Path, LogFileFolder, LogFileName, klog, BaseFont, parameter.ParameterId, parameter.ParameterScope, parameter.Connection, parameter.PackageId, parameter.Package);
                     this.Parameters.Add(param);
