@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using Microsoft.Identity.Client;
@@ -12,6 +13,8 @@ namespace CatalogBase
     {
         private const string AzureSqlScope = "https://database.windows.net/.default";
         private const string ClientId = "YOUR_CLIENT_ID";
+        private static readonly ConcurrentDictionary<string, IPublicClientApplication> Apps =
+            new ConcurrentDictionary<string, IPublicClientApplication>(StringComparer.OrdinalIgnoreCase);
 
         public override async Task<SqlAuthenticationToken> AcquireTokenAsync(SqlAuthenticationParameters parameters)
         {
@@ -21,12 +24,12 @@ namespace CatalogBase
                 authority = "https://login.microsoftonline.com/organizations";
             }
 
-            // A new client app is built on every call, so its token cache starts empty and silent
-            // sign-in can only use what that cache holds.
-            var app = PublicClientApplicationBuilder.Create(ClientId)
-                .WithAuthority(authority, true)
+            // One client app is kept per authority, so its token cache persists across calls and
+            // silent sign-in can only use what that cache holds.
+            var app = Apps.GetOrAdd(authority, a => PublicClientApplicationBuilder.Create(ClientId)
+                .WithAuthority(a, true)
                 .WithDefaultRedirectUri()
-                .Build();
+                .Build());
 
             var scopes = new[] { AzureSqlScope };
 
