@@ -738,11 +738,13 @@ Exec SSISDB.[catalog].set_environment_variable_property
 					connection.Open();
 				}
 
-				// Affects every parameter mapped through any reference to the passed variable's
-				// environment, across all projects, not just this variable. Type 'R' references
+				// Affects every parameter mapped to the passed variable through any reference to its
+				// environment, across all projects. Type 'R' references
 				// resolve to the project's own folder; others use the stored environment folder
-				// name. The names are spliced into literals from the QuerySafeName forms. Clearing
-				// the mappings and deleting the references happen in one transaction.
+				// name. The environment names are spliced into literals from the QuerySafeName
+				// forms; the variable's name is a parameter. A reference is deleted only when its
+				// project maps no other variable. Clearing the mappings and deleting the
+				// references happen in one transaction.
 				string fieldsComm = string.Format(@"declare @EnvironmentFolderName nvarchar(128) = N'{0}'
 declare @EnvironmentName nvarchar(128) = N'{1}'
 
@@ -815,6 +817,7 @@ Where ((Case When (reference_type = 'R')
 	    Else cer.environment_folder_name 
 	    End) = @EnvironmentFolderName)
   And cer.environment_name = @EnvironmentName
+  And te.EnvironmentVariableName = @EnvironmentVariableName
 begin tran
 
 Update op
@@ -829,6 +832,9 @@ Delete cer
 From SSISDB.[catalog].environment_references cer
 Join @tblPar tp
   On tp.ReferenceID = cer.reference_id
+Where Not Exists (Select 1 From @tblEnv te2
+                  Where te2.project_id = cer.project_id
+                    And te2.EnvironmentVariableName <> @EnvironmentVariableName)
 
 commit 
 ", environmentVariable.Environment.EnvironmentFolderTrueQuerySafeName, environmentVariable.Environment.QuerySafeName);
@@ -840,6 +846,7 @@ commit
 				SqlCommand comm = new SqlCommand();
 				comm.Connection = connection;
 				comm.CommandText = fieldsComm;
+				comm.Parameters.AddWithValue("@EnvironmentVariableName", environmentVariable.Name);
 
 				if (connection.ConnectionString.Contains("database.windows.net"))
 				{

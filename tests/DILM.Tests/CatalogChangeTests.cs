@@ -278,10 +278,15 @@ namespace DILM.Tests
                 Assert.True(Job(() => prod.deployEnvironment(server.SqlConnection, true, sales)));
                 Assert.Equal(new[] { "BatchSize - 1 Rows per batch", "Password - 1 ", "ServerName sql01 0 Server" }, Column(target, variables));
 
-                // The environment's references, and the parameters that take its variables, are dropped in one transaction.
+                // Only the parameters that take the given variable are cleared, and a reference goes once its project maps no other variable.
                 server = Load(target);
+                string[] literals = Column(target, Literals);
                 CBEnvironmentVariable serverName = server.CBIS.Catalog.Folders[1].Environments.Single().EnvironmentVariables.Single(v => v.Name == "ServerName");
                 Assert.True(Job(() => serverName.deleteEnvironmentVariableReferenceMapping(server.SqlConnection, serverName)));
+                Assert.Equal(new[] { "Finance R ./Prod", "Finance R ./Retired", "Sales A Finance/Prod", "Sales R ./Prod" }, Column(target, References));
+                Assert.Equal(literals, Column(target, Literals));
+                CBEnvironmentVariable batchSize = server.CBIS.Catalog.Folders[1].Environments.Single().EnvironmentVariables.Single(v => v.Name == "BatchSize");
+                Assert.True(Job(() => batchSize.deleteEnvironmentVariableReferenceMapping(server.SqlConnection, batchSize)));
                 Assert.Equal(new[] { "Finance R ./Prod", "Finance R ./Retired", "Sales A Finance/Prod" }, Column(target, References));
                 Assert.Equal(new[] { "Finance/Extract.dtsx/BatchSize R BatchSize", "Finance/Loads/Environment V Production", "Sales/Loads/Environment V Production" }, Column(target, Literals));
             }
