@@ -1165,7 +1165,7 @@ namespace CatalogBase
                 _cbscript.Path = Path;
                 _cbscript.TypeName = "folder";
 
-                _cbscript.Script = createScript(catalogName, printFilePath, headerList, printFilePath2, headerList2);
+                _cbscript.Script = createScript(catalogName, printFilePath, headerList, printFilePath2, headerList2, true, otherFolderName);
             }
             catch (Exception ex)
             {
@@ -1234,9 +1234,9 @@ namespace CatalogBase
                     querySafeName = QuerySafeName;
                     fileSafeName = FileSafeName;
                 }
-                // Description must be non-null here, or this throws. Single quotes are doubled so
+                // A null Description is scripted as an empty string. Single quotes are doubled so
                 // the value can sit inside N'...' literals.
-                string folderDescription = Description.Replace("'", "''");
+                string folderDescription = (Description ?? "").Replace("'", "''");
 
                 string createScriptHeader = CBUtil.returnCreateScriptHeader(fileName, headerList);
                 string createScriptHeader2 = CBUtil.returnCreateScriptHeader(fileNamePrint, headerListPrint);
