@@ -171,7 +171,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 // Only the message text is carried into the rethrown exception; the caught
                 // exception is not attached as its inner exception.
                 throw new Exception(msg);
@@ -233,7 +233,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -288,7 +288,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -340,7 +340,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -394,7 +394,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -446,7 +446,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -500,7 +500,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -554,7 +554,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -608,7 +608,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -662,7 +662,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -714,7 +714,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -786,7 +786,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -870,7 +870,7 @@ namespace CatalogBase
                 this.level = ALog.KLogMessage.LevelType.Exception;
                 this.eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 this.klm = new ALog.KLogMessage(this.sourceClass, this.method, this.msg, this.level, this.eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -931,7 +931,7 @@ namespace CatalogBase
                 this.level = ALog.KLogMessage.LevelType.Exception;
                 this.eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 this.klm = new ALog.KLogMessage(this.sourceClass, this.method, this.msg, this.level, this.eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -1011,7 +1011,7 @@ namespace CatalogBase
                 this.level = ALog.KLogMessage.LevelType.Exception;
                 this.eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 this.klm = new ALog.KLogMessage(this.sourceClass, this.method, this.msg, this.level, this.eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -1070,7 +1070,7 @@ namespace CatalogBase
                 this.level = ALog.KLogMessage.LevelType.Exception;
                 this.eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 this.klm = new ALog.KLogMessage(this.sourceClass, this.method, this.msg, this.level, this.eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -1149,7 +1149,7 @@ namespace CatalogBase
                 this.level = ALog.KLogMessage.LevelType.Exception;
                 this.eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 this.klm = new ALog.KLogMessage(this.sourceClass, this.method, this.msg, this.level, this.eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -1285,7 +1285,7 @@ namespace CatalogBase
                 this.level = ALog.KLogMessage.LevelType.Exception;
                 this.eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 this.klm = new ALog.KLogMessage(this.sourceClass, this.method, this.msg, this.level, this.eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -1365,7 +1365,7 @@ namespace CatalogBase
                 this.level = ALog.KLogMessage.LevelType.Exception;
                 this.eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 this.klm = new ALog.KLogMessage(this.sourceClass, this.method, this.msg, this.level, this.eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(this.klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -1418,7 +1418,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -1470,7 +1470,7 @@ namespace CatalogBase
                 level = ALog.KLogMessage.LevelType.Exception;
                 eventtype = ALog.KLogMessage.EventType.FailureAudit;
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.None);
-                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                klog?.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
