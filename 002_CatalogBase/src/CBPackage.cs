@@ -2090,10 +2090,9 @@ print ''
           string scriptProjParPkgErrChk = "";
           string scriptParamLiterals = "";
           string scriptVars = "";
-          // A script with a header and existence checks is built only when the connection has at
-          // least one literal or a target folder name is given; otherwise only the clear blocks
-          // are emitted.
-          if (pCount > 0 || otherFolderName != "")
+          // A script with a header, its own file path and existence checks is built when the
+          // connection has any parameters or a target folder name is given.
+          if (connection.Parameters.Count > 0 || otherFolderName != "")
           {
             scriptProjParPkgErrChk = returnPackageConnectionParametersErrorChecks();
             scriptParamLiterals = returnPackageConnectionParametersLiteralsScript(connection);
@@ -2185,9 +2184,8 @@ print ''
           {
             _cbscript.Script = string.Empty;
           }
-          // The script is overwritten, not appended: when there are no literals and no other
-          // folder name, the header, checks and literal parts are empty, so the result is only the
-          // clear blocks for this connection's non-referenced parameters.
+          // The script is overwritten, not appended: when there are no parameters and no other
+          // folder name, the header, checks, clear and literal parts are all empty.
           _cbscript.Script = scriptVars + scriptHeader + scriptProjParPkgErrChk + scriptParamLiteralsClear + scriptParamLiterals;
         }
       }
