@@ -296,6 +296,11 @@ namespace CatalogBase
                 eventtype = KLogMessage.EventType.Telemetry;
                 level = KLogMessage.LevelType.Error;
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Minimum);
+                if (klog == null)
+                {
+                    klog = new KLog(logFileFolder, logFileName, klm, targetLogTable);
+                    this.klog = klog;
+                }
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
             // This message uses the package argument, not the Package property found above. level
@@ -385,10 +390,8 @@ namespace CatalogBase
                 {
                     if (ValueState == ParameterValueState.Literal)
                     {
-                        // The path keeps the real DefaultValue even when the value is sensitive;
-                        // only ParameterValueString is masked here. A null DefaultValue throws at
-                        // ToString().
-                        newpath = newpath + PathSafeName + @"-->" + DefaultValue.ToString() + @"\";
+                        // The path and ParameterValueString are both masked here.
+                        newpath = newpath + PathSafeName + @"-->*****\";
                         ParameterValueString += @"-->*****";
                     }
                     if (ValueState == ParameterValueState.Referenced)
