@@ -1428,6 +1428,7 @@ print ''
 
                 // The second argument fills slot {1}, which the template does not use.
                 itemScript = String.Format(itemScript, this.Name, prparam.Name, this.Folder.Name, parameterName, i.ToString());
+                scriptBuilder.Append(itemScript);
             }
             catch (Exception ex)
             {
@@ -2328,9 +2329,12 @@ print ''
             // in an instance name becomes "-" so that it cannot create a subfolder. folderPath is
             // expected to end with a separator.
             String path = @"" + folderPath + @"2_" + instanceName.Replace("\\", "-") + "_" + catalogName + "_[" + this.Name + "].ispac";
-            // This collapses doubled backslashes from joining paths. It also collapses the leading
-            // "\\" of a UNC path.
+            // This collapses doubled backslashes from joining paths. The leading "\\" of a UNC
+            // path is kept.
+            Boolean isUncPath = path.StartsWith("\\\\");
             path = path.Replace("\\\\", "\\");
+            if (isUncPath)
+                path = "\\" + path;
             
             try
             {
