@@ -124,7 +124,7 @@ namespace CatalogBase
         // This runs in the opposite direction to returnSQLDataType, but the pairs are not exact
         // inverses. "float" always gives "Double", so Single does not round-trip, and "bigint"
         // always gives "Int64", so UInt32 and UInt64 do not round-trip either. The date case only
-        // matches the exact spelling "dateTime" and returns "Datetime".
+        // matches the exact spelling "datetime" and returns "DateTime".
         public static string returnCatalogDataType(string sqlDataType)
         {
             switch (sqlDataType)
@@ -135,8 +135,8 @@ namespace CatalogBase
                 case "tinyint":
                     return "Byte";
 
-                case "dateTime":
-                    return "Datetime";
+                case "datetime":
+                    return "DateTime";
 
                 case "decimal(38,18)":
                     return "Decimal";
@@ -944,11 +944,10 @@ namespace CatalogBase
 
                     if (lastpos == itemNumber || nextpos == -1)
                     {
-                        // Once no backslash is left, nextpos is -1, so the length passed to
-                        // Substring here is negative and Substring throws. The catch rethrows that
-                        // exception.
+                        // Once no backslash is left, nextpos is -1, so the final segment runs
+                        // from the last backslash found to the end of the path.
                         if(isfolderpath && nextpos == -1)
-                            return path.Substring(backslashposition, nextpos - backslashposition);
+                            return path.Substring(backslashposition + 1);
                         
                         return path.Substring(backslashposition + 1, nextpos - backslashposition - 1);
                     }
@@ -1046,10 +1045,9 @@ namespace CatalogBase
 
             List<String> keys = new List<String>();
             RegistryKey rk = Registry.LocalMachine;
-            // The subkey is opened with write access, so a process without rights to write to HKLM
-            // gets a security exception. A missing key makes rk null, and the next line then
+            // The subkey is opened read-only. A missing key makes rk null, and the next line then
             // throws.
-            rk = rk.OpenSubKey(keypath, true);
+            rk = rk.OpenSubKey(keypath);
 
             // Retrieve the list of registry keys.
             string[] keyNames = rk.GetSubKeyNames();
@@ -1553,7 +1551,7 @@ namespace CatalogBase
 
         // Returns "<full sccpac path>|<targetDir>\<targetSubDir>.sccpac". clearTargetPath splits
         // the result on the first "|". An empty SccPacPath falls back to targetPathParent, which
-        // is concatenated with no separator added.
+        // gets a backslash separator when it lacks one.
         private static string returnSccPacFilePath(string targetPathParent, string targetDir,
         String targetSubDir, String SccPacPath)
         {
@@ -1575,7 +1573,7 @@ namespace CatalogBase
                 string ret = "";
                 if (SccPacPath == "")
                 {
-                    ret = targetPathParent + tempstring;
+                    ret = targetPathParent + (targetPathParent != "" && !targetPathParent.EndsWith("\\") ? "\\" : "") + tempstring;
                 }
                 else
                 {
