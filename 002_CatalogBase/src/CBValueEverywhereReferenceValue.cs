@@ -56,8 +56,9 @@ namespace CatalogBase
 
         #region Constructors...
 
-        // Both valueEverywhereReference and its Parameter and ParameterMapping must be non-null,
-        // or this throws NullReferenceException. The opt argument is not stored.
+        // Both valueEverywhereReference and its Parameter must be non-null, or this throws
+        // NullReferenceException. ParameterMapping may be null, leaving ValueString null.
+        // The opt argument is not stored.
         public CBValueEverywhereReferenceValue(CBOptions opt, CBValueEverywhereReference valueEverywhereReference, string path)
         {
             this.ValueEverywhereReference = valueEverywhereReference;
@@ -67,7 +68,7 @@ namespace CatalogBase
             this.QuerySafeName = this.ValueEverywhereReference.Parameter.PathSafeName;
             this.EnvironmentVariable = this.ValueEverywhereReference.EnvironmentVariable;
             this.Parameter = this.ValueEverywhereReference.Parameter;
-            this.ValueString = this.ValueEverywhereReference.ParameterMapping.ValueString;
+            this.ValueString = this.ValueEverywhereReference.ParameterMapping != null ? this.ValueEverywhereReference.ParameterMapping.ValueString : null;
             this.ReferenceScope = this.ValueEverywhereReference.ReferenceScope;
             this.Path = path;
 
