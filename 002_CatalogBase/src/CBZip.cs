@@ -134,8 +134,7 @@ namespace CatalogBase
 
         /// <summary>
         /// Same preparation as above, but it always packs every file and folder with no filtering.
-        /// The target file is not cleared, so a target archive that already exists makes File.Copy
-        /// throw.
+        /// An existing target archive is removed before the copy, as above.
         /// </summary>
         internal static void zipCatalogContents(string zipSourcePath, string zipFileName, string zipTargetFolder, string extension = ".catpac")
         {
@@ -201,6 +200,11 @@ namespace CatalogBase
                 if (File.Exists(sourceFolderPath + zipFileName))
                 {
                     File.Delete(sourceFolderPath + zipFileName);
+                }
+
+                if (File.Exists(zipTargetFolder + zipFileName))
+                {
+                    File.Delete(zipTargetFolder + zipFileName);
                 }
 
                 File.Copy(tempFilePath, zipTargetFolder + zipFileName);
