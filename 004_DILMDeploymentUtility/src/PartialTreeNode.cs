@@ -25,7 +25,7 @@ namespace DILMDeploymentUtility
 
         public void DrawNode(Graphics g, Rectangle bounds)
         {
-            DrawNode(g, bounds);
+            TextRenderer.DrawText(g, Text, NodeFont ?? Control.DefaultFont, bounds, ForeColor.IsEmpty ? SystemColors.WindowText : ForeColor);
         }
     }
 
