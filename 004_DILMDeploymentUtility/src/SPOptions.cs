@@ -225,7 +225,7 @@ namespace DILMDeploymentUtility
                 DateTime dt_n = DateTime.Now;
                 string datestringa = dt_n.ToString("yyyyMMdd_HHmmss");
                 // When parseExtension returns "", the name ends in a bare dot. For example,
-                // "Out.csv" has only 7 characters, so it gives "Out" plus the stamp plus ".".
+                // "Out" has no dot, so it gives "Out" plus the stamp plus ".".
                 resultsName = resultsName + datestringa + "." + parseExtension(ResultsBaseFileName);
             }
             compareResultsFilePath = compareResultsFilePath + resultsName;
@@ -243,10 +243,10 @@ namespace DILMDeploymentUtility
             string retVal = "";
             try
             {
-                // The path needs more than 7 characters and a dot after the first character,
+                // The path needs a dot after the first character,
                 // otherwise "" comes back. The result is everything after the last dot, e.g.
                 // "a.b.report" gives "report".
-                if (filePath != null && filePath.Length > 7 && filePath.IndexOf(".") > 0)
+                if (filePath != null && filePath.IndexOf(".") > 0)
                 {
                     int pos = filePath.LastIndexOf(@".");
                     retVal = filePath.Substring((pos + 1));
