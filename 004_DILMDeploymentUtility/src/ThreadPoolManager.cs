@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using static DILMDeploymentUtility.Cipher;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
@@ -112,8 +113,8 @@ public class ThreadPoolManager
         if (Opt.StoreQueryResults)
         {
             PrintOutput = new StringBuilder();
-            // Each call adds the handler again, so after several calls one message is appended
-            // that many times.
+            // Any earlier subscription is removed first, so each message is appended once.
+            connection.InfoMessage -= OnInfoMessageGenerated;
             connection.InfoMessage += OnInfoMessageGenerated;
         }
         else
@@ -129,7 +130,13 @@ public class ThreadPoolManager
                 {
                     foreach (var sb in folderBatch.ScriptBatch)
                     {
-                        ExecuteScriptBatch(sb);
+                        if (sb.Scripts != null && sb.Scripts.Count > 0)
+                        {
+                            foreach (var script in sb.Scripts)
+                            {
+                                executeFile(script);
+                            }
+                        }
                     }
                 }
             }
@@ -145,6 +152,7 @@ public class ThreadPoolManager
         if (Opt.StoreQueryResults)
         {
             PrintOutput = new StringBuilder();
+            connection.InfoMessage -= OnInfoMessageGenerated;
             connection.InfoMessage += OnInfoMessageGenerated;
         }
         else
@@ -209,14 +217,14 @@ public class ThreadPoolManager
 
             string s = string.Format("\nScript Name: {0}\nDeploying Project: {1} to Folder: {2}", filePath, projectName, folderName);
             // PrintOutput is only created when StoreQueryResults is set or a server message
-            // arrives, so with that option off this line can hit a null buffer.
-            PrintOutput.AppendLine(s);
+            // arrives, so with that option off the buffer may be null and nothing is appended.
+            PrintOutput?.AppendLine(s);
 
             byte[] ispac = File.ReadAllBytes(filePath);
             retVal = returnProjectDeploymentSql(folderName, projectName, ispac, connection);
 
             s = String.Format("Project: {1} deployed to Folder: {2}\n", filePath, projectName, folderName);
-            PrintOutput.AppendLine(s);
+            PrintOutput?.AppendLine(s);
         }
         catch (Exception ex)
         {
@@ -381,10 +389,9 @@ public class ThreadPoolManager
                     cmd.CommandType = System.Data.CommandType.Text;
 
 
-                    // Batches are split only at "go" that starts a line after CRLF, in lower case.
-                    // "GO", LF-only line ends, or "go" at the start of a later word split the text
-                    // there too.
-                    foreach (string sqlCmd in sqlString.Split(new[] { "\r\ngo" }, StringSplitOptions.RemoveEmptyEntries))
+                    // Batches are split at "go" as the first word of a line, in any case, with
+                    // CRLF or LF line ends.
+                    foreach (string sqlCmd in Regex.Split(sqlString, @"^[ \t]*go\b", RegexOptions.Multiline | RegexOptions.IgnoreCase))
                     {
                         cmd.CommandText = sqlCmd;
                         // Pieces that are only whitespace, such as a trailing "go", are skipped

@@ -6,6 +6,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Data.SqlClient;
 using ALog;
@@ -3080,14 +3081,10 @@ namespace DILMDeploymentUtility
                     {
                         cmd.CommandType = CommandType.Text;
                         //Split the script on the "go" batch separators
-                        var strSplitter = new[] { "\r\ngo" };
-
-                        // Batches are split on CRLF followed by lowercase "go". An upper-case "GO"
-                        // or a LF-only line ending is not a separator and stays in the text sent
-                        // to the server. Anything after "go" on the same line starts the next
-                        // batch. For example, "a\r\ngo\r\nb" runs "a" and then "\r\nb".
-                        var commands = sql.Split(strSplitter,
-                        StringSplitOptions.RemoveEmptyEntries);
+                        // Batches are split at "go" as the first word of a line, in any case, with
+                        // CRLF or LF line ends. Anything after "go" on the same line starts the
+                        // next batch. For example, "a\r\nGO\r\nb" runs "a" and then "\r\nb".
+                        var commands = Regex.Split(sql, @"^[ \t]*go\b", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
                         foreach (var command in commands)
                         {

@@ -222,13 +222,15 @@ namespace DILM.Tests
             using (var server = new SqlStandIn())
             using (var window = new ProgramWindow(TestPac.Write("Framework.fwpac",
                 ("Apps/1_create.sql", "Create Table dbo.Applications(ApplicationId int Not NULL Primary Key, ApplicationName nvarchar(255) Not NULL)\r\ngo\r\n"),
-                ("Apps/2_data.sql", "Insert Into dbo.Applications(ApplicationId, ApplicationName) Values(1, N'Loads'), (2, N'Sales')\r\ngo\r\nUpdate dbo.Applications Set ApplicationName = N'Loads v2' Where ApplicationId = 1"))))
+                ("Apps/2_data.sql", "Insert Into dbo.Applications(ApplicationId, ApplicationName) Values(1, N'Loads'), (2, N'Sales')\r\ngo\r\nUpdate dbo.Applications Set ApplicationName = N'Loads v2' Where ApplicationId = 1"),
+                // As a script saved elsewhere may be: GO in capitals, lines ending in LF alone.
+                ("Apps/3_more.sql", "Insert Into dbo.Applications(ApplicationId, ApplicationName) Values(3, N'Stage')\nGO\nUpdate dbo.Applications Set ApplicationName = N'Sales v2' Where ApplicationId = 2\nGO\n"))))
             {
                 // Opened from the command line, a framework PAC leaves the database box to the user.
                 window.Get<TextBox>("txtDatabase").Text = "Framework25";
                 window.Execute(server.Server);
-                Assert.Matches(@"^Deployment complete: 2 scripts in \d+ seconds?$", window.Status);
-                Assert.Equal(new[] { "Loads v2", "Sales" }, server.Query("Select ApplicationName From dbo.Applications Order By ApplicationId", "Framework25")
+                Assert.Matches(@"^Deployment complete: 3 scripts in \d+ seconds?$", window.Status);
+                Assert.Equal(new[] { "Loads v2", "Sales v2", "Stage" }, server.Query("Select ApplicationName From dbo.Applications Order By ApplicationId", "Framework25")
                     .Rows.Cast<DataRow>().Select(r => (string)r[0]));
             }
         }
