@@ -134,17 +134,16 @@ namespace DILMDeploymentUtility
                                     }
                                 }
                                 currentFolderLast = currentFolder;
-                                if (e.FullName.IndexOf("_") > 0)
+                                if (scriptName2.IndexOf("_") > 0)
                                 {
                                     int startLocation = 0;//the beginning of the index
                                     int endLocation = e.FullName.IndexOf("_");
-                                    // Substring throws if the path has "_" but the file name does
-                                    // not; intr is only checked for success, its value is unused.
+                                    // intr is only checked for success, its value is unused.
                                     bool isInt = int.TryParse(scriptName2.Substring(startLocation, scriptName2.IndexOf("_")), out intr);//gets your index
                                     if (isInt && scriptName2.StartsWith("1_") && scriptName2.EndsWith(".sql"))//this should ensure that only the files needed are in the object.
                                     {
                                         //1_script2.sql
-                                        string currentFolderToPass = scriptName.Substring(0, scriptName.IndexOf("\\"));
+                                        string currentFolderToPass = currentFolder;
                                         // folder always came from currentFolder here, so this
                                         // compares equal and the script becomes the folder's setup
                                         // script.
