@@ -29,7 +29,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             try
@@ -96,7 +96,7 @@ namespace CatalogBase
                                 if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                                 {
                                     klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                    klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                    klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                 }
 
                                 // deployFolder returns the target folder object, and that object
@@ -143,7 +143,7 @@ namespace CatalogBase
                                     if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                                     {
                                         klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                        klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                        klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                     }
 
                                     // The deployed folder is assigned to targetFolder, not to
@@ -166,7 +166,7 @@ namespace CatalogBase
                                 if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                                 {
                                     klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                    klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                    klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                 }
 
                                 // mssc is always true in this method. The environment is created
@@ -226,7 +226,7 @@ namespace CatalogBase
                             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                             {
                                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                             }
 
                             // Only the Relative reference type yields true. Every other type is
@@ -263,7 +263,7 @@ namespace CatalogBase
                 level = KLogMessage.LevelType.Error;
                 eventtype = ALog.KLogMessage.EventType.Error;
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -275,7 +275,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             return;
@@ -297,7 +297,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             try
@@ -359,7 +359,7 @@ namespace CatalogBase
                                 if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                                 {
                                     klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                    klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                    klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                 }
 
                                 // The source environment folder is passed as the folder to deploy.
@@ -418,7 +418,7 @@ namespace CatalogBase
                                 if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                                 {
                                     klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                    klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                    klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                 }
 
                                 // The environment is deployed with a null folder argument, unlike
@@ -446,7 +446,7 @@ namespace CatalogBase
                             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                             {
                                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                             }
 
                             // Only the Relative reference type yields true. Every other type is
@@ -478,7 +478,7 @@ namespace CatalogBase
                 level = KLogMessage.LevelType.Error;
                 eventtype = ALog.KLogMessage.EventType.Error;
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -490,7 +490,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             return;
@@ -511,7 +511,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             try
@@ -556,7 +556,7 @@ namespace CatalogBase
                 level = KLogMessage.LevelType.Error;
                 eventtype = ALog.KLogMessage.EventType.Error;
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -568,7 +568,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             return;
@@ -590,7 +590,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             try
@@ -628,7 +628,7 @@ namespace CatalogBase
                 level = KLogMessage.LevelType.Error;
                 eventtype = ALog.KLogMessage.EventType.Error;
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -640,7 +640,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             return;
@@ -662,7 +662,7 @@ namespace CatalogBase
             if(opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             try
@@ -742,7 +742,7 @@ namespace CatalogBase
                                             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                                             {
                                                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                             }
 
                                             // The return value of deployFolder is not kept. The
@@ -799,7 +799,7 @@ namespace CatalogBase
                                             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                                             {
                                                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                             }
 
                                             sourceEnvironmentFolder.deployFolder(
@@ -832,7 +832,7 @@ namespace CatalogBase
                                         // This entry is written without the LogDepth check, so it
                                         // appears at every log depth.
                                         klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                        klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                        klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                         // The folder passed to deployEnvironment is the source
                                         // reference's Environment.Folder, not a target folder
                                         // object.
@@ -859,7 +859,7 @@ namespace CatalogBase
                                     if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
                                     {
                                         klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                                        klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                                        klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                                     }
 
                                     // Only the Relative reference type yields true. Every other
@@ -893,7 +893,7 @@ namespace CatalogBase
                 level = KLogMessage.LevelType.Error;
                 eventtype = ALog.KLogMessage.EventType.Error;
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new System.Exception(msg);
             }
 
@@ -905,7 +905,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
             return;
         }
@@ -936,7 +936,7 @@ namespace CatalogBase
             if (opt.LogDepth >= ALog.KLogMessage.LogDepth.Project)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
             try
@@ -1007,7 +1007,7 @@ namespace CatalogBase
                 level = KLogMessage.LevelType.Error;
                 eventtype = ALog.KLogMessage.EventType.Error;
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
 
@@ -1020,7 +1020,7 @@ namespace CatalogBase
                 level = KLogMessage.LevelType.Information;
                 eventtype = ALog.KLogMessage.EventType.Publish;
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Package);
-                klog.writeOneLog(klm, ((string)"http://telemetry.example/tables/" + "CatalogCompareTelemetry"));
+                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
         }
 
