@@ -12,9 +12,9 @@ namespace CatalogBase
             msg = "Starting";
             level = ALog.KLogMessage.LevelType.Message;
             eventtype = ALog.KLogMessage.EventType.None;
-            // Start and completion messages are written only when LogDepth is at least 1; errors
+            // Start and completion messages are written only when LogDepth is at least Medium; errors
             // are always logged.
-            if ((int)_opt.LogDepth >= 1)
+            if (_opt.LogDepth >= ALog.KLogMessage.LogDepth.Medium)
             {
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.Basic);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
@@ -373,7 +373,7 @@ Order By ProjectFolderName, ProjectName, PackageName, ConnectionName, ParameterN
             msg = $"Completed. Added " + (CBCatalog.Parameters == null ? "0" : CBCatalog.Parameters.Count.ToString()) + " parameters";
             level = ALog.KLogMessage.LevelType.Message;
             eventtype = ALog.KLogMessage.EventType.None;
-            if ((int)_opt.LogDepth >= 1)
+            if (_opt.LogDepth >= ALog.KLogMessage.LogDepth.Medium)
             {
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype, ALog.KLogMessage.LogDepth.Basic);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");

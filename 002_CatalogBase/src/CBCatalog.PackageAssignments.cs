@@ -22,8 +22,8 @@ namespace CatalogBase
             level = KLogMessage.LevelType.Debug;
             eventtype = KLogMessage.EventType.Begin;
             // LogDepth is cast to int so that levels can be compared as numbers. Start and finish
-            // messages are written only at depth 1 or above.
-            if ((int)_opt.LogDepth >= 1) 
+            // messages are written only at depth Medium or above.
+            if (_opt.LogDepth >= KLogMessage.LogDepth.Medium) 
             { 
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
@@ -87,7 +87,7 @@ namespace CatalogBase
             msg = "Completed.";
             level = KLogMessage.LevelType.Debug;
             eventtype = KLogMessage.EventType.Begin;
-            if ((int)_opt.LogDepth >= 1)
+            if (_opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
@@ -104,7 +104,7 @@ namespace CatalogBase
             msg = "Starting";
             level = KLogMessage.LevelType.Debug;
             eventtype = KLogMessage.EventType.Begin;
-            if ((int)_opt.LogDepth >= 1)
+            if (_opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
@@ -153,10 +153,10 @@ namespace CatalogBase
                                         msg = String.Format("Added {0} package parameter to [{3}].{2}.{1} package", parameter.Name, package.Name, package.Project.Name, package.Project.Folder.Name);
                                         level = KLogMessage.LevelType.Debug;
                                         eventtype = KLogMessage.EventType.Begin;
-                                        // A message for each parameter is written only at depth 3
+                                        // A message for each parameter is written only at depth Extreme
                                         // or above, because it produces one telemetry row for
                                         // every parameter.
-                                        if ((int)_opt.LogDepth >= 3)
+                                        if (_opt.LogDepth >= KLogMessage.LogDepth.Extreme)
                                         {
                                             klm = new KLogMessage(sourceClass, method, msg, level, eventtype);
                                             klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
@@ -189,7 +189,7 @@ namespace CatalogBase
             msg = String.Format("Completed. - Added {0} package parameter(s) to {1} package(s)", parameterCount.ToString(), packageCount.ToString());
             level = KLogMessage.LevelType.Debug;
             eventtype = KLogMessage.EventType.Begin;
-            if ((int)_opt.LogDepth >= 1)
+            if (_opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
@@ -206,7 +206,7 @@ namespace CatalogBase
             msg = "Starting";
             level = KLogMessage.LevelType.Debug;
             eventtype = KLogMessage.EventType.Begin;
-            if ((int)_opt.LogDepth >= 1)
+            if (_opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
@@ -282,7 +282,7 @@ namespace CatalogBase
             msg = String.Format("Completed. - Added {0} project parameters to {2} connection(s) {1} package(s)", parameterCount.ToString(), packageCount.ToString(), connectionCount.ToString());
             level = KLogMessage.LevelType.Debug;
             eventtype = KLogMessage.EventType.Begin;
-            if ((int)_opt.LogDepth >= 1)
+            if (_opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level, eventtype);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");

@@ -18,9 +18,9 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
-            // Starting and Completed entries are written only when the log depth is at least 1.
+            // Starting and Completed entries are written only when the log depth is at least Medium.
             // Errors are always written.
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -98,7 +98,7 @@ namespace CatalogBase
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
 
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -113,7 +113,7 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -171,7 +171,7 @@ namespace CatalogBase
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
 
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -186,7 +186,7 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -247,7 +247,7 @@ namespace CatalogBase
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
 
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -262,7 +262,7 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -375,7 +375,7 @@ namespace CatalogBase
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
 
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -390,7 +390,7 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -449,7 +449,7 @@ namespace CatalogBase
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
 
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -464,7 +464,7 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -575,7 +575,7 @@ namespace CatalogBase
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
 
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -590,7 +590,7 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -667,7 +667,7 @@ namespace CatalogBase
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
 
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -682,7 +682,7 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -744,7 +744,7 @@ namespace CatalogBase
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
 
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -759,7 +759,7 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);
@@ -935,7 +935,7 @@ namespace CatalogBase
             eventtype = KLogMessage.EventType.Enter;
             level = KLogMessage.LevelType.Information;
 
-            if ((int)opt.LogDepth >= 1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.Medium)
             {
                 klm = new KLogMessage(sourceClass, method, msg, level,
                         eventtype, KLogMessage.LogDepth.Essential);

@@ -31,9 +31,9 @@ namespace CatalogBase
             level = KLogMessage.LevelType.LOG_INFO;
             // Progress messages are written only at LOG_DEPTH_1 or deeper. Error and warning
             // messages are always written.
-            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
             {
-                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
@@ -101,9 +101,9 @@ namespace CatalogBase
                             msg = "Attempting to zip " + sccDir + " folder to " + zipTargetPath + folder.FileSafeName + ".sccpac";
                             eventtype = KLogMessage.EventType.ALG_CONSOLE_MSG;
                             level = KLogMessage.LevelType.LOG_INFO;
-                            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+                            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
                             {
-                                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                             }
 
@@ -111,9 +111,9 @@ namespace CatalogBase
                             CBZip.zipFolderContents(sccDir, catZipFileName, zipTargetPath, "sccpac");
 
                             msg = "Successfully zipped " + sccDir + " to " + sccDir + catZipFileName;
-                            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+                            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
                             {
-                                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                             }
                         }
@@ -121,7 +121,7 @@ namespace CatalogBase
                         {
                             msg = "Error Message: " + e.Message + " - Error zipping " + sccDir + catZipFileName + " Please check permissions on the " + sccDir + " folder";
                             level = KLogMessage.LevelType.LOG_ERROR;
-                            klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                            klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                             klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
 
                             // An access-denied failure on the archive file is only logged, and its
@@ -144,9 +144,9 @@ namespace CatalogBase
                         msg = "DontZipScripts option is set to true";
                         eventtype = KLogMessage.EventType.ALG_CONSOLE_MSG;
                         level = KLogMessage.LevelType.LOG_INFO;
-                        if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+                        if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
                         {
-                            klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                            klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                             klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                         }
                     }
@@ -155,7 +155,7 @@ namespace CatalogBase
                 {
                     msg = folderpath + " could not find a folder.";
                     level = KLogMessage.LevelType.LOG_WARN;
-                    klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                    klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                     klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 }
             }
@@ -170,16 +170,16 @@ namespace CatalogBase
                 msg = string.Format("{0}.{1}\nError Message: {2}", sourceClass, method, e.Message);
                 level = KLogMessage.LevelType.LOG_ERROR;
                 eventtype = KLogMessage.EventType.ALG_ERROR;
-                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
             // The closing message reuses the level and event type left by the last step that ran,
             // so it can be logged as a warning.
             msg = "Completed";
-            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
             {
-                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
             return accessDeniedBytesScript;
@@ -198,9 +198,9 @@ namespace CatalogBase
             msg = "Starting for " + iscon;
             eventtype = KLogMessage.EventType.ALG_CONSOLE_MSG;
             level = KLogMessage.LevelType.LOG_INFO;
-            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
             {
-                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
 
@@ -272,9 +272,9 @@ namespace CatalogBase
                             msg = "Attempting to zip " + sccDir + " folder to " + zipTargetPath + folder.FileSafeName + ".sccpac";
                             eventtype = KLogMessage.EventType.ALG_CONSOLE_MSG;
                             level = KLogMessage.LevelType.LOG_INFO;
-                            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+                            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
                             {
-                                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                             }
 
@@ -282,9 +282,9 @@ namespace CatalogBase
                             CBZip.zipFolderContents(sccDir, catZipFileName, zipTargetPath, "sccpac");
 
                             msg = "Successfully zipped " + sccDir + " to " + sccDir + catZipFileName;
-                            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+                            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
                             {
-                                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                             }
                         }
@@ -292,7 +292,7 @@ namespace CatalogBase
                         {
                             msg = "Error Message: " + e.Message + " - Error zipping " + sccDir + catZipFileName + " Please check permissions on the " + sccDir + " folder";
                             level = KLogMessage.LevelType.LOG_ERROR;
-                            klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                            klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                             klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
 
                             // An access-denied failure on the archive file is only logged, and its
@@ -313,9 +313,9 @@ namespace CatalogBase
                         msg = "DontZipScripts option is set to true";
                         eventtype = KLogMessage.EventType.ALG_CONSOLE_MSG;
                         level = KLogMessage.LevelType.LOG_INFO;
-                        if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+                        if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
                         {
-                            klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                            klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                             klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                         }
                     }
@@ -324,7 +324,7 @@ namespace CatalogBase
                 {
                     msg = folderpath + " could not find a folder.";
                     level = KLogMessage.LevelType.LOG_WARN;
-                    klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                    klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                     klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 }
             }
@@ -337,15 +337,15 @@ namespace CatalogBase
                 msg = string.Format("{0}.{1}\nError Message: {2}", sourceClass, method, e.Message);
                 level = KLogMessage.LevelType.LOG_ERROR;
                 eventtype = KLogMessage.EventType.ALG_ERROR;
-                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
             // The closing message reuses the level and event type left by the last step that ran.
             msg = "Completed";
-            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
             {
-                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
             return accessDeniedBytesScript;
@@ -361,8 +361,8 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.ALG_CONSOLE_MSG;
             level = KLogMessage.LevelType.LOG_INFO;
-            KLogMessage klm2 = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
-            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+            KLogMessage klm2 = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
+            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
             {
                 klog.writeOneLog(klm2, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
@@ -585,15 +585,15 @@ namespace CatalogBase
                 msg = string.Format("{0}.{1}\nError Message: {2}", sourceClass, method, e.Message);
                 level = KLogMessage.LevelType.LOG_ERROR;
                 eventtype = KLogMessage.EventType.ALG_ERROR;
-                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
             msg = "Completed";
-            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
             {
 
-                klm2 = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                klm2 = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                 klog.writeOneLog(klm2, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
         }
@@ -608,8 +608,8 @@ namespace CatalogBase
             msg = "Starting";
             eventtype = KLogMessage.EventType.ALG_CONSOLE_MSG;
             level = KLogMessage.LevelType.LOG_INFO;
-            KLogMessage klm2 = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
-            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+            KLogMessage klm2 = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
+            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
             {
                 klog.writeOneLog(klm2, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }
@@ -645,13 +645,13 @@ namespace CatalogBase
                 msg = string.Format("{0}.{1}\nError Message: {2}", sourceClass, method, e.Message);
                 level = KLogMessage.LevelType.LOG_ERROR;
                 eventtype = KLogMessage.EventType.ALG_ERROR;
-                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
+                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
                 klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
                 throw new Exception(msg);
             }
             msg = "Completed";
-            klm2 = new KLogMessage(sourceClass, method, msg, level, eventtype, (KLogMessage.LogDepth)0);
-            if ((int)opt.LogDepth >= (int)KLogMessage.LogDepth.LOG_DEPTH_1)
+            klm2 = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
+            if (opt.LogDepth >= KLogMessage.LogDepth.LOG_DEPTH_1)
             {
                 klog.writeOneLog(klm2, "http://telemetry.example/tables/CatalogCompareTelemetry");
             }

@@ -50,9 +50,9 @@ namespace CatalogBase
             msg = "Initializing CBCatalogProperty: " + name;
             eventtype = ALog.KLogMessage.EventType.Begin;
             level = ALog.KLogMessage.LevelType.Debug;
-            // Construction messages are written only at depth 2 or above, because one object is
+            // Construction messages are written only at depth Heavy or above, because one object is
             // created for each catalog property.
-            if ((int)_opt.LogDepth >= 2)
+            if (_opt.LogDepth >= ALog.KLogMessage.LogDepth.Heavy)
             {
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype);
                 this.klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
@@ -66,7 +66,7 @@ namespace CatalogBase
             _valuesColors = valuesColors;
 
             msg = "Initialized CBCatalogProperty: " + _name;
-            if ((int)_opt.LogDepth >= 2)
+            if (_opt.LogDepth >= ALog.KLogMessage.LogDepth.Heavy)
             {
                 klm = new ALog.KLogMessage(sourceClass, method, msg, level, eventtype);
                 this.klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
