@@ -76,7 +76,7 @@ namespace CatalogBase
             }
         }
 
-        // 36.3 — Sortowanie atrybutów alfabetycznie (ordinal) per namespace → local name
+        // Sorts each element's attributes alphabetically (ordinal), by namespace and then local name.
         private static void sortAttributesAlphabetically(XElement root)
         {
             foreach (var el in root.DescendantsAndSelf())
