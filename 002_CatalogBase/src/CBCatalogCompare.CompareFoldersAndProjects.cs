@@ -624,7 +624,6 @@ namespace CatalogBase
                                     // We've got a match
                                     ref0.Comparison.Matched = true;
                                     ref1.Comparison.Matched = true;
-                                    bMatched = false; // reset for next round
                                     // Iterate over the reference mappings
                                     foreach (CBReferenceMapping rm0 in ref0.ReferenceMappings)
                                     {

@@ -889,14 +889,13 @@ namespace CatalogBase
                             }
                             if (match == true)
                             {
+                                // The flag is cleared before the null check, so a null mapping
+                                // list does not carry it on to the next reference1 in the loop.
                                 match = false;
                                 if (reference.ReferenceMappings != null && reference1.ReferenceMappings != null)
                                 {
                                     reference.Comparison.Matched = true;
                                     reference1.Comparison.Matched = true;
-                                    // The flag is cleared before the null check, so a null mapping
-                                    // list does not carry it on to the next reference1 in the loop.
-                                    match = false;
                                     foreach (CBReferenceMapping rm in reference.ReferenceMappings)
                                     {
                                         mappingsmatch = false;

@@ -282,9 +282,7 @@ namespace CatalogBase
                     foreach (CBEnvironment sourceEnvironment in sourceFolder.Environments)
                     {
                         CBFolder environmentFolder = sourceEnvironment.Folder;
-                        // The candidate folder path is the target folder path itself.
-                        string targetEnvironmentFolderPath = targetPath;
-                        targetEnvironmentFolder = targetServer.CBIS.Catalog.Folders.Find(f => f.Path == targetEnvironmentFolderPath);
+                        targetEnvironmentFolder = targetServer.CBIS.Catalog.Folders.Find(f => f.Path == targetPath);
                         if (targetEnvironmentFolder == null)
                         {
                             // A missing folder is deployed first, because the environment cannot

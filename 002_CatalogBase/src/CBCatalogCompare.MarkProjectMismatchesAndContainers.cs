@@ -513,9 +513,6 @@ namespace CatalogBase
                                         }
                                     }
                                 }
-                                // The project's own value is combined with what its parameters
-                                // set, so a parameter mismatch is kept on the project.
-                                project.Comparison.ContainerMatched &= projectmatched;
                                 if (!projectmatched)
                                 {
                                     folder.Comparison.ContainerMatched = false;
@@ -570,9 +567,6 @@ namespace CatalogBase
                                 }
                             }
                         }
-                        // The folder's own value is combined with the results of all its children,
-                        // so a child mismatch is kept on the folder.
-                        folder.Comparison.ContainerMatched &= foldermatched;
                     }
                 }
             }
