@@ -2530,7 +2530,8 @@ namespace DILMDeploymentUtility
                     if (File.Exists(resultsPath))
                         fileExists = true;
                     // Appends when the file exists and creates it otherwise; the delete at the
-                    // start of each run makes every run begin with a fresh file.
+                    // start of each run makes every run begin with a fresh file. What is written
+                    // is emptied, so the next write adds only new output.
                     if (fileExists)
                     {
                         using (StreamWriter sw = File.AppendText(resultsPath))
@@ -2545,6 +2546,7 @@ namespace DILMDeploymentUtility
                             sw.Write(PrintOutput.ToString());
                         }
                     }
+                    PrintOutput.Clear();
                 }
             }
             catch (Exception ex)
@@ -2760,10 +2762,11 @@ namespace DILMDeploymentUtility
             }
 
             //Initialize the log that will record Script.sql output etc.
-            if (opt.StoreQueryResults)
+            if (opt.StoreQueryResults && bWritePrintOutput)
                 PrintOutput = new StringBuilder();
             // When results are stored, each file starts a fresh PrintOutput, which the finally
-            // block below appends to the results file.
+            // block below appends to the results file. A caller that passes false gathers the
+            // output of several files and writes it itself.
             // A false return from executeISPAC or executeSQL, which log their own failure, makes
             // this false; a missing file or another suffix leaves it true.
             bool bDeployed = true;
@@ -2800,8 +2803,8 @@ namespace DILMDeploymentUtility
             finally
             {
                 // Runs on success and on failure, so output gathered before an error still reaches
-                // the results file.
-                if (opt.StoreQueryResults)
+                // the results file, unless the caller writes the results itself.
+                if (opt.StoreQueryResults && bWritePrintOutput)
                     writePrintOutput(resultsLogFile);
             }
 
@@ -3432,8 +3435,9 @@ namespace DILMDeploymentUtility
                         if (txtServer.Text.Contains(".database.windows.net"))
                         {
                             // Names ending in .database.windows.net go through frmDbConnect for
-                            // SQL credentials. Cancelling that dialog sets
-                            // cancelConnectionOperation, which the caller has to check and clear.
+                            // SQL credentials. Cancelling that dialog closes the earlier connection
+                            // and sets cancelConnectionOperation, which the caller has to check and
+                            // clear.
                             frmDbConnect newDbConnect = new frmDbConnect();
                             newDbConnect.DatabaseName = txtServer.Text;
                             if (newDbConnect.ShowDialog(this) == DialogResult.OK)
@@ -3450,6 +3454,7 @@ namespace DILMDeploymentUtility
                             {
                                 //User cancelled the operation
                                 cancelConnectionOperation = true;
+                                connection?.Close();
                                 txtStatus.Text = "User cancelled the connection operation.";
                                 connectionString = string.Empty;
                                 userName = string.Empty;
@@ -3991,6 +3996,7 @@ namespace DILMDeploymentUtility
             opt.StoreQueryResults = optionsForm.StoreQueryResults;
             opt.ResultsFolderPath = optionsForm.ResultsFolderPath;
             opt.ResultsBaseFileName = optionsForm.ResultsBaseFileName;
+            opt.ResultsPath = optionsForm.Options.ResultsPath;
             opt.SkipFileMask = optionsForm.Options.SkipFileMask;
 
             //set optionsFile path

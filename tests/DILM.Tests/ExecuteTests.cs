@@ -97,7 +97,7 @@ namespace DILM.Tests
                 SetOptions(window, true, results, "");
                 window.Execute(server.Server);
                 string first = File.ReadAllText(Directory.GetFiles(results).Single());
-                Assert.Contains(" - Creating Sales folder", first);
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(first, " - Creating Sales folder"));
                 Assert.Contains("Deploying Project: Loads to Folder: Sales", first);
                 Assert.Contains(" - Environment Project Parameter Value set to: Production", first);
                 Assert.Contains(" - Creating Environment Sales/Prod", first);
