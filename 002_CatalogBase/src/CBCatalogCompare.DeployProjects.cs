@@ -96,9 +96,9 @@ namespace CatalogBase
                             string targetProjectReferenceEnvironmentPath2 = reference.Environment.Path.Replace(sourceServer.Path, targetServer.Path);
                             CBEnvironment check = CBEnvironment.getEnvironment(targetProjectReferenceEnvironmentPath2, targetServer);
 
-                            // A second guard, separate from the name test above: if the
-                            // environment is absent on the target, its folder is resolved by path
-                            // and deployed when that also fails.
+                            // A second guard, separate from the name test above: only an
+                            // environment absent on the target is deployed, after its folder is
+                            // resolved by path and deployed when that also fails.
                             if (check == null)
                             {
                                 string targetProjectReferenceEnvironmentFolderPath = reference.Environment.Folder.Path.Replace(sourceServer.Path, targetServer.Path);
@@ -122,26 +122,25 @@ namespace CatalogBase
                                     targetProjectFolder = targetServer.CBIS.Catalog.Folders.Find(f => f.Path == targetProjectFolder.Path);
                                     CBFolder resultProjectReferenceEnvironmentFolder = CBFolder.getFolder(targetProjectReferenceEnvironmentFolderPath, targetServer);
                                 }
-                            }
 
-                            // The source environment is reloaded by path from the source server,
-                            // and its name is used in the log text. If the lookup finds nothing,
-                            // the failure surfaces in the catch below.
-                            sourceReferenceEnvironment = CBEnvironment.getEnvironment(reference.Environment.Path, sourceServer);
-                            method = "deployProjectReferences";
-                            msg = "Deploying the relative project reference environment " + sourceReferenceEnvironment.Name;
-                            if (opt.LogDepth >= CBOptions.logDepth.Medium)
-                            {
-                                klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Debug);
-                                klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                                // The source environment is reloaded by path from the source server,
+                                // and its name is used in the log text. If the lookup finds nothing,
+                                // the failure surfaces in the catch below.
+                                sourceReferenceEnvironment = CBEnvironment.getEnvironment(reference.Environment.Path, sourceServer);
+                                method = "deployProjectReferences";
+                                msg = "Deploying the relative project reference environment " + sourceReferenceEnvironment.Name;
+                                if (opt.LogDepth >= CBOptions.logDepth.Medium)
+                                {
+                                    klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.Debug);
+                                    klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                                }
+                                resultMessage = resultMessage + "   - " + msg + "\r\n";
+                                // The environment deploy is handed the source-side environment
+                                // folder.
+                                sourceReferenceEnvironment.deployEnvironment(targetConnection, true, reference.Environment.Folder);
+                                targetProjectFolder = targetServer.CBIS.Catalog.Folders.Find(f => f.Path == targetProjectFolder.Path);
+                                CBEnvironment resultTargetProjectEnvironment = CBEnvironment.getEnvironment(targetProjectReferenceEnvironmentPath2, targetServer);
                             }
-                            resultMessage = resultMessage + "   - " + msg + "\r\n";
-                            // The environment deploy runs for every non-broken reference, whether
-                            // or not the check above found it already on the target. It is handed
-                            // the source-side environment folder.
-                            sourceReferenceEnvironment.deployEnvironment(targetConnection, true, reference.Environment.Folder);
-                            targetProjectFolder = targetServer.CBIS.Catalog.Folders.Find(f => f.Path == targetProjectFolder.Path);
-                            CBEnvironment resultTargetProjectEnvironment = CBEnvironment.getEnvironment(targetProjectReferenceEnvironmentPath2, targetServer);
 
                             method = "deployProjectReferences";
                             msg = "Deploying project reference " + sourceProjectFolder.Name + "\\" + reference.Project.Name + "\\" + reference.Name + " to Project (Path): " + targetProject.Path;

@@ -906,17 +906,14 @@ namespace CatalogBase
                             //Synch Environment scripts
                             lastMsg = "Generating Environment.Folder script for " + Environment.Folder.Name;
 
-                            lastMsg = "Generating Environment script for " + Environment.Name;
-                            // The environment script is appended to the returned text but not to
-                            // Script.Script, which holds only this reference's header, create and
-                            // mapping SQL.
-                            ret += Environment.generateScript(folderFilePath, deploy);
-
                             // When not deploying, the environment and environment folder scripts
-                            // are written out as their own files; during deploy they only go into
-                            // the combined text.
+                            // are written out as their own files. A deploy leaves them out: the
+                            // reference needs its environment on the target already, and one the
+                            // target holds is left as it is.
                             if (!deploy)
                             {
+                                lastMsg = "Generating Environment script for " + Environment.Name;
+                                Environment.generateScript(folderFilePath, deploy);
                                 lastMsg = "Generating Environment and Environment Folder scripts. deploy == " + deploy.ToString();
                                 CBUtil.writeScript(Environment.Folder.Script);
                                 CBUtil.writeScript(Environment.Script);
@@ -1199,15 +1196,13 @@ namespace CatalogBase
                             lastMsg = "Generating Environment.Folder script for " + Environment.Folder.Name;
                             // The connection script also generates the environment folder script,
                             // which generateScript leaves out. It is written to its own file below
-                            // but kept out of the returned batch: it declares @folder_id, as the
-                            // environment script does, and one batch cannot declare it twice.
+                            // and, like the environment script, kept out of the returned batch.
                             Environment.Folder.generateScript(folderFilePath, "");
-
-                            lastMsg = "Generating Environment script for " + Environment.Name;
-                            ret += Environment.generateScript(folderFilePath, deploy);
 
                             if (!deploy)
                             {
+                                lastMsg = "Generating Environment script for " + Environment.Name;
+                                Environment.generateScript(folderFilePath, deploy);
                                 lastMsg = "Generating Environment and Environment Folder scripts. deploy == " + deploy.ToString();
                                 CBUtil.writeScript(Environment.Folder.Script);
                                 CBUtil.writeScript(Environment.Script);

@@ -202,13 +202,17 @@ namespace DILM.Tests
             {
                 target.Query("Exec SSISDB.[catalog].set_object_parameter_value @object_type = 20, @folder_name = N'Sales', @project_name = N'Loads', @parameter_name = N'Environment', @parameter_value = N'Staging'; "
                     + "Exec SSISDB.[catalog].set_environment_variable_value @folder_name = N'Sales', @environment_name = N'Prod', @variable_name = N'ServerName', @value = N'sql02'; "
-                    + "Exec SSISDB.[catalog].clear_object_parameter_value @object_type = 20, @folder_name = N'Finance', @project_name = N'Loads', @parameter_name = N'Environment'; Select 1");
+                    + "Exec SSISDB.[catalog].clear_object_parameter_value @object_type = 20, @folder_name = N'Finance', @project_name = N'Loads', @parameter_name = N'Environment'; "
+                    + "Exec SSISDB.[catalog].create_environment_variable @variable_name = N'TargetOnly', @sensitive = 0, @environment_name = N'Prod', @folder_name = N'Finance', @value = N'x', @data_type = N'String', @description = N''; Select 1");
                 CBCatalogCompare compare = Compared(deployed.Server, target);
-                Assert.Equal(new[] { "Finance/Loads/Environment", "Finance/Loads/Extract.dtsx/./Retired", "Sales/Loads/Environment", "Sales/Prod/ServerName" },
+                Assert.Equal(new[] { "Finance/Loads/Environment", "Finance/Loads/Extract.dtsx/./Retired", "Finance/Prod/TargetOnly", "Sales/Loads/Environment", "Sales/Prod/ServerName" },
                     Unmatched(compare.Server1.CBIS.Catalog).OrderBy(p => p, StringComparer.Ordinal));
 
                 // The differences of Sales, then the whole of Finance in place of the target's.
                 Job(() => compare.DeployFolderDiffs(compare.Server0.CBIS.Catalog.Folders[1].Path, compare.Server1.CBIS.Catalog.Folders[1].Path, compare.Server0, compare.Server1, 1, font));
+                // Finance's environment, which Sales refers to and the target already holds, is left alone.
+                Assert.Equal(new[] { "Finance" }, Column(target, "Select f.name From SSISDB.[catalog].environment_variables ev Join SSISDB.[catalog].environments e On e.environment_id = ev.environment_id "
+                    + "Join SSISDB.[catalog].folders f On f.folder_id = e.folder_id Where ev.name = N'TargetOnly'"));
                 compare = Compared(deployed.Server, target);
                 Job(() => compare.DeployFolderAll(compare.Server0.CBIS.Catalog.Folders[0].Path, compare.Server1.CBIS.Catalog.Folders[0].Path, compare.Server0, compare.Server1, 1, false, font, DateTime.Now, true));
                 compare = Compared(deployed.Server, target);
