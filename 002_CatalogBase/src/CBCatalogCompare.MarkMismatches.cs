@@ -538,8 +538,8 @@ namespace CatalogBase
         }
 
         /// <summary>
-        /// Walks only package-scoped connections. A connection's parameters are walked only when
-        /// the connection itself is unmatched.
+        /// Walks only package-scoped connections. A connection's parameters are walked whether
+        /// or not the connection itself matched, as for project connections.
         /// </summary>
         private void markPackageConnectionsContainsMismatch(CBPackage package, CBServer server)
         {
@@ -560,17 +560,11 @@ namespace CatalogBase
                     // Connections with any scope other than Package are skipped here.
                     foreach (CBConnection connection in package.Connections.Where(pc => pc.Scope == CBConnection.ConnectionManagerScope.Package))
                     {
-                        // When a connection matched, its parameters and their value references are
-                        // not visited at all. A difference that exists only inside them does not
-                        // reach the package.
                         if (!connection.Comparison.Matched)
                         {
-                            // The parameters are flagged before the connection's own parents. The
-                            // result is the same in either order, because both paths only set
-                            // flags on containers.
-                            markConnectionParametersContainsMismatch(connection, server);
                             SetAllParentObjectComparisonContainsMismatch(connection.CatalogBaseObject, server);
                         }
+                        markConnectionParametersContainsMismatch(connection, server);
                     }
                 }
             }
