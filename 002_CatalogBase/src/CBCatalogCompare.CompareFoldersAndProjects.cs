@@ -275,85 +275,81 @@ namespace CatalogBase
                 if (environment0.EnvironmentVariables != null &&
                     environment1.EnvironmentVariables != null)
                 {
-                    // When variable values are ignored, no variable is visited, so none gets its
-                    // Matched flag set by this method.
-                    if (!opt.IgnoreCatalogEnvironmentVariableValues)
+                    // Iterate through the Environment Variables for the first environment
+                    foreach (CBEnvironmentVariable v0 in environment0.EnvironmentVariables.OrderBy(ev => ev.Name))
                     {
-                        // Iterate through the Environment Variables for the first environment
-                        foreach (CBEnvironmentVariable v0 in environment0.EnvironmentVariables.OrderBy(ev => ev.Name))
+                        bMatched = false;
+                        // Iterate through the Environment Variables for the second environment
+                        foreach (CBEnvironmentVariable v1 in environment1.EnvironmentVariables.OrderBy(ev => ev.Name))
                         {
-                            bMatched = false;
-                            // Iterate through the Environment Variables for the second environment
-                            foreach (CBEnvironmentVariable v1 in environment1.EnvironmentVariables.OrderBy(ev => ev.Name))
+                            // Name, DataType and Sensitive must all agree before the values
+                            // are considered. A variable whose type changed between servers
+                            // never matches. When variable values are ignored, agreeing on these
+                            // is enough.
+                            if (v0.Name == v1.Name && v0.DataType == v1.DataType && v0.Sensitive == v1.Sensitive)
                             {
-                                // Name, DataType and Sensitive must all agree before the values
-                                // are considered. A variable whose type changed between servers
-                                // never matches.
-                                if (v0.Name == v1.Name && v0.DataType == v1.DataType && v0.Sensitive == v1.Sensitive)
+                                if (opt.IgnoreCatalogEnvironmentVariableValues)
                                 {
-                                    if (!v0.Sensitive)
+                                    bMatched = true;
+                                }
+                                else if (!v0.Sensitive)
+                                {
+                                    if (opt.IgnoreCaseSensitivityForValues)
                                     {
-                                        if (opt.IgnoreCaseSensitivityForValues)
-                                        {
-                                            // Both values are converted to text and lowered with
-                                            // the current culture before comparing. Value must be
-                                            // non-null on a non-sensitive variable, or ToString
-                                            // throws and the error is logged and rethrown.
-                                            if (v0.Value.ToString().ToLower() == v1.Value.ToString().ToLower())
-                                            {
-                                                bMatched = true;
-                                            }
-                                        }
-                                        else if (v0.Value.ToString() == v1.Value.ToString())
-                                        {
-                                            bMatched = true;
-                                        }
-                                        // Numeric fallback: "5" and "5.00" are different text but
-                                        // parse to the same decimal, so the variables match.
-                                        if (!bMatched && v0.IsNumericDataType && v1.IsNumericDataType)
-                                        {
-                                            try
-                                            {
-                                                decimal dValue0 = 0;
-                                                decimal dValue1 = 0;
-                                                if (decimal.TryParse(v0.Value.ToString(), out dValue0) &&
-                                                   decimal.TryParse(v1.Value.ToString(), out dValue1))
-                                                {
-                                                    if (dValue0 == dValue1)
-                                                        bMatched = true;
-                                                }
-                                            }
-                                            catch
-                                            {
-                                                throw;
-                                            }
-                                        }
-                                    }
-                                    else
-                                    {
-                                        // Sensitive values are never read. Only this option can
-                                        // mark a sensitive pair as matched.
-                                        if (opt.IgnoreSensitiveValuesDoNotMatch)
+                                        // Both values are converted to text and lowered with
+                                        // the current culture before comparing. Value must be
+                                        // non-null on a non-sensitive variable, or ToString
+                                        // throws and the error is logged and rethrown.
+                                        if (v0.Value.ToString().ToLower() == v1.Value.ToString().ToLower())
                                         {
                                             bMatched = true;
                                         }
                                     }
-
+                                    else if (v0.Value.ToString() == v1.Value.ToString())
+                                    {
+                                        bMatched = true;
+                                    }
+                                    // Numeric fallback: "5" and "5.00" are different text but
+                                    // parse to the same decimal, so the variables match.
+                                    if (!bMatched && v0.IsNumericDataType && v1.IsNumericDataType)
+                                    {
+                                        try
+                                        {
+                                            decimal dValue0 = 0;
+                                            decimal dValue1 = 0;
+                                            if (decimal.TryParse(v0.Value.ToString(), out dValue0) &&
+                                               decimal.TryParse(v1.Value.ToString(), out dValue1))
+                                            {
+                                                if (dValue0 == dValue1)
+                                                    bMatched = true;
+                                            }
+                                        }
+                                        catch
+                                        {
+                                            throw;
+                                        }
+                                    }
                                 }
-
-                                if (bMatched)
+                                else
                                 {
-                                    // We've got a match
-                                    v0.Comparison.Matched = true;
-                                    v1.Comparison.Matched = true;
-                                    bMatched = false; // reset for next round
+                                    // Sensitive values are never read. Only this option can
+                                    // mark a sensitive pair as matched.
+                                    if (opt.IgnoreSensitiveValuesDoNotMatch)
+                                    {
+                                        bMatched = true;
+                                    }
                                 }
+
+                            }
+
+                            if (bMatched)
+                            {
+                                // We've got a match
+                                v0.Comparison.Matched = true;
+                                v1.Comparison.Matched = true;
+                                bMatched = false; // reset for next round
                             }
                         }
-                    }
-                    else
-                    {
-                        bMatched = true;
                     }
                 }
             }

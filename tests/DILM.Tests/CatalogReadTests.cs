@@ -156,6 +156,14 @@ namespace DILM.Tests
                 Assert.True(Extract(catalog, "Sales").Parameters.Single().Comparison.Matched);
                 Assert.False(salesLoads.Packages[1].Comparison.ContainsMismatch);
             }
+
+            // With variable values ignored, variables still pair by name, data type and sensitivity.
+            opt.IgnoreCatalogEnvironmentVariableValues = true;
+            compare = NewCompare();
+            mine = Load(deployed.Server, compare, 0);
+            other = Load(deployed.Other, compare, 1);
+            compare.compareCatalogsMain(opt);
+            Assert.All(new[] { mine, other }.SelectMany(c => c.Folders).SelectMany(f => f.Environments).SelectMany(e => e.EnvironmentVariables), v => Assert.True(v.Comparison.Matched, v.Path));
         }
 
         /// <summary>Folders, environments with their variables, projects, packages, parameters and references of a graph.</summary>
