@@ -550,10 +550,10 @@ namespace CatalogBase
                 }
                 if (folder.Environments != null && folder.Environments.Count > 0)
                 {
-                    // Only environments with some mismatch are visited. A wholly unmatched
-                    // environment is scripted once, while a matched one is rescripted for each
-                    // unmatched variable it holds.
-                    foreach (CBEnvironment env in folder.Environments.Where(ev => ev.Comparison.ContainsMismatch))
+                    // Only unmatched environments and those with some mismatch are visited. A
+                    // wholly unmatched environment is scripted once, while a matched one is
+                    // rescripted for each unmatched variable it holds.
+                    foreach (CBEnvironment env in folder.Environments.Where(ev => !ev.Comparison.Matched || ev.Comparison.ContainsMismatch))
                     {
                         if (!env.Comparison.Matched)
                         {
