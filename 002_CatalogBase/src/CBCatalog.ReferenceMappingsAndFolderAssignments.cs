@@ -458,8 +458,11 @@ Order By ProjectFolderName, ProjectName, PackageName, ConnectionName, ReferenceN
                     {
                         if (EnvironmentVariables != null)
                         {
+                            // Every broken environment and broken variable has the id -1, so the
+                            // variable's path must also lie under the environment's path.
                             foreach (var environmentvariable in (from e in EnvironmentVariables
                                                                  where e.EnvironmentId == environment.EnvironmentId
+                                                                    && e.Path.StartsWith(environment.Path)
                                                                  select e))
                             {
                                 // Duplicates are detected by Path, not by id, so two variables
