@@ -1193,12 +1193,8 @@ namespace CatalogBase
                             this.Script.FolderPath = folderFilePath;
 
                             //Synch Environment scripts
-                            lastMsg = "Generating Environment.Folder script for " + Environment.Folder.Name;
-                            // The connection script also generates the environment folder script,
-                            // which generateScript leaves out. It is written to its own file below
-                            // and, like the environment script, kept out of the returned batch.
-                            Environment.Folder.generateScript(folderFilePath, "");
-
+                            // The environment script also generates its folder's script; both are
+                            // written to their own files below and kept out of the returned batch.
                             if (!deploy)
                             {
                                 lastMsg = "Generating Environment script for " + Environment.Name;
