@@ -3809,9 +3809,10 @@ namespace DILMDeploymentUtility
         private void contextMenuFileOpen_Click(object sender, EventArgs e)
         {
             // The Tag holds the artifact path, which Process.Start opens with the program
-            // associated with its extension.
-            string path = selected.Tag.ToString();
-            OpenFile(path);
+            // associated with its extension. The catalog root and folder-mode files have none.
+            string path = selected.Tag?.ToString();
+            if (path != null)
+                OpenFile(path);
         }
 
         /// <summary>
