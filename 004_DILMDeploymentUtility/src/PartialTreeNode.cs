@@ -32,14 +32,17 @@ namespace DILMDeploymentUtility
     public class NodeSorter : IComparer
     {
         /// <summary>
-        /// Looks only at the first node: -1 when its text starts with "1_", otherwise 1, never 0.
+        /// Nodes whose text starts with "1_" come first, then projects (image 1) before scripts,
+        /// then by text: the order in which a folder's artifacts are added. Both nodes are
+        /// weighed, so the order does not depend on the sort that runs it.
         /// </summary>
         public int Compare(object thisObj, object otherObj)
         {
-            if ((thisObj as TreeNode).Text.StartsWith("1_"))
-                return -1;
-            else
-                return 1;
+            TreeNode thisNode = (TreeNode)thisObj, otherNode = (TreeNode)otherObj;
+            int order = otherNode.Text.StartsWith("1_").CompareTo(thisNode.Text.StartsWith("1_"));
+            if (order == 0)
+                order = otherNode.ImageIndex.CompareTo(thisNode.ImageIndex);
+            return order != 0 ? order : string.Compare(thisNode.Text, otherNode.Text);
         }
 
 

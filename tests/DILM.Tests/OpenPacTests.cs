@@ -106,10 +106,11 @@ namespace DILM.Tests
                 ("Apps/1_create.sql", Script),
                 ("Jobs/1_jobs.sql", Script),
                 ("Jobs/2_[Loads].ispac", TestIspac.Build("Loads")));
-            string sfmpac = TestPac.Write("Apps.sfmpac",
-                ("2_SRV_SSISDB_[Loads].ispac", TestIspac.Build("Loads")),
-                ("1_SRV_SSISDB_Apps.folder.sql", Script),
-                ("3_SRV_SSISDB_Apps_Loads_projectparameter.literals.sql", Script));
+            // More than 16 artifacts in one folder, past where a sort's small-array path ends.
+            string[] literals = Enumerable.Range(10, 16).Select(i => "3_SRV_SSISDB_Apps_Loads" + i + "_projectparameter.literals.sql").ToArray();
+            string sfmpac = TestPac.Write("Apps.sfmpac", literals.Select(name => (name, (object)Script)).Concat(new[] {
+                ("2_SRV_SSISDB_[Loads].ispac", (object)TestIspac.Build("Loads")),
+                ("1_SRV_SSISDB_Apps.folder.sql", Script) }).ToArray());
             using (var window = new ProgramWindow())
             {
                 Dialogs.Handle(() => window.Click("menuMainFileOpen"), dialog => Dialogs.ChooseFile(dialog, fwpac, "Open"));
@@ -127,7 +128,7 @@ namespace DILM.Tests
                 Dialogs.Handle(() => window.Click("menuMainFileOpen"), dialog => Dialogs.ChooseFile(dialog, sfmpac, "Open"));
                 TreeNode folder = window.Get<TreeView>("tvFiles").Nodes.Cast<TreeNode>().Single();
                 Assert.Equal("Apps", folder.Text);
-                AssertArtifacts(folder, "1_SRV_SSISDB_Apps.folder.sql", "2_SRV_SSISDB_[Loads].ispac", "3_SRV_SSISDB_Apps_Loads_projectparameter.literals.sql");
+                AssertArtifacts(folder, new[] { "1_SRV_SSISDB_Apps.folder.sql", "2_SRV_SSISDB_[Loads].ispac" }.Concat(literals).ToArray());
                 Assert.Equal("Framework25", window.Get<TextBox>("txtDatabase").Text);
             }
         }
@@ -182,6 +183,9 @@ namespace DILM.Tests
                 catalog.Checked = false;
                 Assert.False(sales.Checked);
                 Assert.False(sales.Nodes[0].Checked);
+
+                // The catalog, now the selected node, has no file to open.
+                window.Click("contextMenuFileOpen");
             }
         }
     }
