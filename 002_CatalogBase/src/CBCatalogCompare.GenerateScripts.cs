@@ -379,6 +379,14 @@ namespace CatalogBase
                 string folderpath = CBUtil.parsePath(sourcePath, "folder") + @"\";
 
                 CBFolder folder = sourceServer.CBIS.Catalog.Folders.Find(f => f.Path == folderpath);
+                if (folder == null)
+                {
+                    msg = folderpath + " could not find a folder.";
+                    level = KLogMessage.LevelType.LOG_WARN;
+                    klm = new KLogMessage(sourceClass, method, msg, level, eventtype, KLogMessage.LogDepth.None);
+                    klog.writeOneLog(klm, "http://telemetry.example/tables/CatalogCompareTelemetry");
+                    return;
+                }
                 // An unmatched folder is scripted first, so its create script comes before the
                 // project, reference and environment scripts written below.
                 if (!folder.Comparison.Matched)

@@ -182,6 +182,10 @@ namespace DILM.Tests
             string diff = TestFolders.New(), ispac = TestFolders.New();
             foreach (CBFolder folder in source.CBIS.Catalog.Folders)
                 Job(() => compare.GenerateAllFolderDiffScripts(folder.Path, diff + "\\", 0, source));
+            // A folder the catalog lacks is logged and skipped, as in the whole-folder scripts.
+            string missing = source.CBIS.Catalog.Folders[0].Path.Replace(source.CBIS.Catalog.Folders[0].Name, "NoSuch");
+            Job(() => compare.GenerateAllFolderDiffScripts(missing, diff + "\\", 0, source));
+            Assert.Contains("NoSuch\\ could not find a folder.", File.ReadAllText(Path.Combine(logFolder, "catalog.log")));
 
             // Other differs only in the Sales project's literal: its script comes with the project it sets.
             string prefix = "_" + deployed.Server.Server + "_SSISDB_";
