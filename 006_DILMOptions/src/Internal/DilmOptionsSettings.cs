@@ -16,6 +16,10 @@ namespace DILMOptions.Internal
         /// </summary>
         public DilmOptionsSettings(string appFolderName)
         {
+            // No attribute or setting property registers the provider, so it is added here.
+            var provider = new LocalAppDataSettingsProvider(appFolderName);
+            provider.Initialize(null, null);
+            Providers.Add(provider);
             Provider.AppFolderName = appFolderName;
         }
 
