@@ -529,7 +529,7 @@ namespace CatalogBase
                     if (environmentProperty.CatalogBaseObject.Node == null)
                     {
                         Node = new CBNode();
-                        Node.Type = CBNode.NodeType.FolderProperty;
+                        Node.Type = CBNode.NodeType.EnvironmentProperty;
                     }
                 }
                 if (_objects == null)
